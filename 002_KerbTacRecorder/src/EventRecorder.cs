@@ -240,7 +240,7 @@ namespace KerbTac.Recorder
             for (int i = 0; i < evt.Data.Count; i++)
             {
                 if (string.Equals(evt.Data[i].Name, name, StringComparison.Ordinal)
-                    && evt.Data[i].Value.Kind == EventValueKind.Text)
+                    && evt.Data[i].Value.Kind == EventValueKind.String)
                 {
                     return evt.Data[i].Value.StringValue;
                 }

@@ -26,7 +26,7 @@ namespace KerbTac.Recorder
         public double PositionIntervalSeconds = 10.0;
         public readonly VesselSummaryStats Summary = new VesselSummaryStats();
         public long SampleCount;
-        public TrackSampleMode Mode = TrackSampleMode.Physics;
+        public TrackSampleMode Mode = TrackSampleMode.Full;
         public string Source = "active";
         public BdaVesselSnapshot Bda;
         public bool StaticWritten;
@@ -50,6 +50,17 @@ namespace KerbTac.Recorder
         readonly byte[] _digest;
         public SegmentSpill(string path, int size, byte[] digest)
         { _path = path; _size = size; _digest = digest; }
+
+        /// <summary>
+        /// Writes one segment's JSON to disk and remembers its size and digest for ReadVerified.
+        /// </summary>
+        public static SegmentSpill Write(string path, string json)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(json);
+            File.WriteAllBytes(path, data);
+            using (SHA256 sha = SHA256.Create())
+                return new SegmentSpill(path, data.Length, sha.ComputeHash(data));
+        }
 
         /// <summary>
         /// The file must hold exactly _size bytes and hash to _digest; otherwise
