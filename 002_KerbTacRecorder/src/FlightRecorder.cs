@@ -487,7 +487,8 @@ namespace KerbTac.Recorder
             Vessel vessel = track.Vessel;
             if (track.Mode == TrackSampleMode.Full)
             {
-                if (track.SampleCount > 0 && ut - track.LastSampleUt < _sampleInterval)
+                // The interval is a float, so a tick landing on it can read a hair short.
+                if (track.SampleCount > 0 && ut - track.LastSampleUt < _sampleInterval - 1e-6)
                     return;
                 _captureClock.Reset();
                 _captureClock.Start();

@@ -17,8 +17,6 @@ public struct Vector3d
         this.z = z;
     }
 
-    public double magnitude { get { return Math.Sqrt(x * x + y * y + z * z); } }
-
     public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
     public static Vector3d operator -(Vector3d a, Vector3d b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
     public static Vector3d operator *(Vector3d a, double d) { return new Vector3d(a.x * d, a.y * d, a.z * d); }

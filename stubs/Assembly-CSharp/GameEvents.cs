@@ -94,10 +94,8 @@ public class EventData<T>
 public class EventReport
 {
     public Part origin;
-    public string sender;
     public string other;
     public string msg;
-    public int stage;
 }
 
 public static class GameEvents

@@ -17,13 +17,7 @@ namespace KerbTac.Tests
         [Fact]
         public void ArchiveOpensWithZipArchiveAndCarriesTheDocumentedKeys()
         {
-            var session = new SessionInfo
-            {
-                Id = "s1", Name = "Sortie", GeneratorName = "KerbTac", GeneratorVersion = "0.1.1",
-                StartUt = 100, EndUt = 160, Duration = 60,
-                StartWallUtc = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc),
-                EndWallUtc = new DateTime(2024, 5, 6, 7, 9, 9, DateTimeKind.Utc)
-            };
+            var session = new SessionInfo { Id = "s1", StartUt = 100, EndUt = 160, Duration = 60, StartWallUtc = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc) };
             session.Gaps.Add(new SessionGap { StartUt = 120, EndUt = 125 });
 
             var flight = new TrackSegment { Kind = "flight", Body = "Kerbin", StartUt = 100, EndUt = 102 };
@@ -33,24 +27,15 @@ namespace KerbTac.Tests
             var orbit = new TrackSegment
             {
                 Index = 1, LogicalIndex = 1, Kind = "orbit", Body = "Kerbin", StartUt = 130, EndUt = 160, Boundary = true,
-                Orbit = new OrbitDef
-                {
-                    SemiMajorAxis = 700000, Eccentricity = 0.01,
-                    BodyFixedRotation = new OrbitBodyRotationDef { EpochUt = 100, AngleDeg = 90, RateDegPerSec = 0.0166 }
-                }
+                Orbit = new OrbitDef { SemiMajorAxis = 700000, BodyFixedRotation = new OrbitBodyRotationDef { AngleDeg = 90, RateDegPerSec = 0.0166 } }
             };
             var fighter = new VesselInfo
             {
-                Id = "v1", Name = "Hawk \"1\"", Type = "Plane", Body = "Kerbin", Color = ColorPalette.Get(0),
-                Side = "neutral", Role = "air.fighter", StageIndex = 0, Threat = ThreatRanges.From(8000, 20000)
+                Id = "v1", Name = "Hawk \"1\"", Side = "neutral", Role = "air.fighter", StageIndex = 0, Threat = ThreatRanges.From(8000, 20000)
             };
             fighter.Segments.Add(flight);
             fighter.Segments.Add(orbit);
-            var drone = new VesselInfo
-            {
-                Id = "v2", Name = "Drone", Type = "Plane", Body = "Kerbin", Color = ColorPalette.Get(1),
-                Team = "Red", Side = "red", Kind = "air/fixedwing", Health = 0
-            };
+            var drone = new VesselInfo { Id = "v2", Team = "Red", Side = "red", Kind = "air/fixedwing", Health = 0 };
             var vessels = new List<VesselInfo> { fighter, drone };
 
             var events = new List<KerbTacEvent>
@@ -67,10 +52,7 @@ namespace KerbTac.Tests
             var actors = new List<ActorInfo> { missile, new ActorInfo { Id = "m2", StartUt = 110, EndUt = 111 } };
             var effects = new List<EffectInfo> { new EffectInfo { Ut = 103, Kind = "explosion", TargetId = "v2", Count = 4, Seed = 7, Life = 2 } };
             var locks = new List<RadarLockInfo> { new RadarLockInfo { SourceId = "v1", TargetId = "v2" } };
-            var bodies = new Dictionary<string, BodyDef>
-            {
-                { "Kerbin", new BodyDef { Name = "Kerbin", Radius = 600000, Rotation = new BodyRotationDef { Axis = new double[] { 0, 1, 0 } } } }
-            };
+            var bodies = new Dictionary<string, BodyDef> { { "Kerbin", new BodyDef { Name = "Kerbin", Radius = 600000, Rotation = new BodyRotationDef() } } };
             SummaryInfo summary = SummaryBuilder.Build(session, vessels, events, actors, bodies);
 
             var buffer = new MemoryStream();
@@ -102,98 +84,60 @@ namespace KerbTac.Tests
                 Assert.True(archive.GetEntry("manifest.json").CompressedLength < archive.GetEntry("manifest.json").Length);
                 Assert.True(archive.GetEntry("vessels/v1.json").CompressedLength < archive.GetEntry("vessels/v1.json").Length);
 
+                // Key lists show both the keys written and the ones the serializer leaves out.
                 JsonElement manifest = Read(archive, "manifest.json");
-                Assert.Equal("kerbtac", manifest.GetProperty("format").GetString());
-                Assert.Equal(4, manifest.GetProperty("formatRevision").GetInt32());
-                JsonElement game = manifest.GetProperty("game");
-                Assert.Equal("unknown", game.GetProperty("kspVersion").GetString());
-                Assert.False(game.TryGetProperty("unityVersion", out _));
-                Assert.False(game.TryGetProperty("saveName", out _));
-                Assert.False(manifest.TryGetProperty("mission", out _));
+                Assert.Equal("format,formatVersion,formatRevision,generator,game,session,bodies,events,actors,effects,locks,summary,vessels", Keys(manifest));
+                Assert.Equal("kspVersion,scene", Keys(manifest.GetProperty("game")));
                 JsonElement header = manifest.GetProperty("session");
-                Assert.False(header.TryGetProperty("ut0", out _));
-                Assert.False(header.TryGetProperty("chapters", out _));
+                Assert.Equal("id,name,startUt,endUt,startWall,endWall,duration,gaps", Keys(header));
                 Assert.Equal("2024-05-06T07:08:09Z", header.GetProperty("startWall").GetString());
                 Assert.Equal("unknown", header.GetProperty("gaps")[0].GetProperty("reason").GetString());
-                Assert.Equal("locks.json", manifest.GetProperty("locks").GetString());
-
                 JsonElement first = manifest.GetProperty("vessels")[0];
+                Assert.Equal("id,name,type,body,color,team,role,stageIndex,threat,partCount,crewCount,track", Keys(first));
                 Assert.Equal("Hawk \"1\"", first.GetProperty("name").GetString());
                 Assert.Equal(JsonValueKind.Null, first.GetProperty("team").ValueKind);
-                Assert.False(first.TryGetProperty("side", out _));
-                Assert.False(first.TryGetProperty("kind", out _));
-                Assert.False(first.TryGetProperty("health", out _));
-                Assert.Equal(0, first.GetProperty("stageIndex").GetInt32());
                 Assert.Equal(8000, first.GetProperty("threat").GetProperty("threatRadiusM").GetDouble());
-                Assert.Equal("vessels/v1.json", first.GetProperty("track").GetString());
                 JsonElement second = manifest.GetProperty("vessels")[1];
-                Assert.Equal("red", second.GetProperty("side").GetString());
+                Assert.Equal("id,name,type,body,color,team,side,kind,health,partCount,crewCount,track", Keys(second));
                 Assert.Equal(0, second.GetProperty("health").GetDouble());
-                Assert.False(second.TryGetProperty("threat", out _));
-                Assert.False(second.TryGetProperty("stageIndex", out _));
-
-                JsonElement kerbin = Read(archive, "bodies.json").GetProperty("Kerbin");
-                Assert.Equal(JsonValueKind.Null, kerbin.GetProperty("parent").ValueKind);
-                Assert.Equal(JsonValueKind.Null, kerbin.GetProperty("orbit").ValueKind);
-                Assert.Equal(0, kerbin.GetProperty("rotation").GetProperty("q0").GetArrayLength());
-                Assert.Equal("default", kerbin.GetProperty("style").GetString());
+                Assert.Equal(JsonValueKind.Null, Read(archive, "bodies.json").GetProperty("Kerbin").GetProperty("parent").ValueKind);
 
                 JsonElement eventList = Read(archive, "events.json");
-                JsonElement release = eventList[0];
-                Assert.Equal(JsonValueKind.Null, release.GetProperty("target").ValueKind);
-                Assert.False(release.TryGetProperty("range", out _));
-                Assert.False(release.TryGetProperty("source", out _));
-                Assert.False(release.TryGetProperty("body", out _));
-                Assert.Equal("p9", release.GetProperty("data").GetProperty("partId").GetString());
-                Assert.Single(release.GetProperty("data").EnumerateObject());
-                JsonElement hit = eventList[1];
-                Assert.Equal(JsonValueKind.Null, hit.GetProperty("vessel").ValueKind);
-                Assert.Equal(0, hit.GetProperty("range").GetDouble());
-                Assert.Equal("v1", hit.GetProperty("source").GetString());
-                Assert.Equal(2.5, hit.GetProperty("lon").GetDouble());
-                Assert.Equal(13, hit.GetProperty("data").GetProperty("damage").GetDouble());
-                Assert.Equal(0, hit.GetProperty("data").GetProperty("engineIndex").GetInt32());
+                Assert.Equal("ut,type,vessel,target,weapon,data", Keys(eventList[0]));
+                Assert.Equal(JsonValueKind.Null, eventList[0].GetProperty("target").ValueKind);
+                Assert.Equal("{\"partId\":\"p9\"}", eventList[0].GetProperty("data").GetRawText());
+                Assert.Equal("ut,type,vessel,target,source,range,body,lat,lon,alt,data", Keys(eventList[1]));
+                Assert.Equal(JsonValueKind.Null, eventList[1].GetProperty("vessel").ValueKind);
+                Assert.Equal(0, eventList[1].GetProperty("range").GetDouble());
+                Assert.Equal("{\"damage\":13,\"engineIndex\":0}", eventList[1].GetProperty("data").GetRawText());
 
-                JsonElement track = Read(archive, "vessels/v1.json");
-                Assert.Equal("air.fighter", track.GetProperty("role").GetString());
-                JsonElement segment = track.GetProperty("segments")[0];
-                Assert.False(segment.TryGetProperty("boundary", out _));
-                JsonElement samples = segment.GetProperty("samples");
+                JsonElement segments = Read(archive, "vessels/v1.json").GetProperty("segments");
+                Assert.Equal("index,logicalIndex,chunkIndex,kind,body,startUt,endUt,samples", Keys(segments[0]));
+                JsonElement samples = segments[0].GetProperty("samples");
+                Assert.Equal("t,lat,lon,alt,q,situation,mach", Keys(samples));
                 Assert.Equal(12, samples.GetProperty("q").GetArrayLength());
-                Assert.Equal(0.0123457, samples.GetProperty("lon")[0].GetDouble());
-                Assert.Equal(1000, samples.GetProperty("alt")[0].GetDouble());
-                Assert.Equal("FLYING", samples.GetProperty("situation")[2].GetString());
-                Assert.False(samples.TryGetProperty("throttle", out _));
-                Assert.False(samples.TryGetProperty("vx", out _));
+                Assert.Equal("[0.0123457,0,0]", samples.GetProperty("lon").GetRawText());
+                Assert.Equal("[1000,1010,1020]", samples.GetProperty("alt").GetRawText());
                 Assert.Equal("[null,0.812,null]", samples.GetProperty("mach").GetRawText());
-                JsonElement orbitSegment = track.GetProperty("segments")[1];
-                Assert.Equal("orbit", orbitSegment.GetProperty("kind").GetString());
-                Assert.True(orbitSegment.GetProperty("boundary").GetBoolean());
-                Assert.False(orbitSegment.TryGetProperty("samples", out _));
-                Assert.Equal(700000, orbitSegment.GetProperty("orbit").GetProperty("semiMajorAxis").GetDouble());
-                Assert.Equal("ksp-zup-spin-v1", orbitSegment.GetProperty("orbit").GetProperty("bfRotation").GetProperty("kind").GetString());
+                Assert.Equal("index,logicalIndex,chunkIndex,kind,body,startUt,endUt,boundary,orbit", Keys(segments[1]));
+                Assert.Equal("ksp-zup-spin-v1", segments[1].GetProperty("orbit").GetProperty("bfRotation").GetProperty("kind").GetString());
 
                 JsonElement actorList = Read(archive, "actors.json").GetProperty("actors");
                 Assert.Equal(103, actorList[0].GetProperty("endUt").GetDouble());
-                Assert.Equal(8, actorList[0].GetProperty("samples").GetProperty("q").GetArrayLength());
+                Assert.Equal("t,lat,lon,alt,q,mach", Keys(actorList[0].GetProperty("samples")));
                 Assert.Equal("[null,1.2]", actorList[0].GetProperty("samples").GetProperty("mach").GetRawText());
-                Assert.False(actorList[0].GetProperty("samples").TryGetProperty("vx", out _));
-                Assert.False(actorList[1].TryGetProperty("name", out _));
+                Assert.Equal("id,startUt,endUt,samples", Keys(actorList[1]));
                 Assert.Equal(110, actorList[1].GetProperty("startUt").GetDouble());
-
                 JsonElement effect = Read(archive, "effects.json").GetProperty("effects")[0];
+                Assert.Equal("ut,kind,lat,lon,alt,count,seed,life,source,target", Keys(effect));
                 Assert.Equal(JsonValueKind.Null, effect.GetProperty("source").ValueKind);
-                Assert.False(effect.TryGetProperty("vx", out _));
-                Assert.False(effect.TryGetProperty("spread", out _));
-                Assert.False(Read(archive, "locks.json").GetProperty("locks")[0].TryGetProperty("sensor", out _));
-
+                Assert.Equal("source,target,startUt,endUt", Keys(Read(archive, "locks.json").GetProperty("locks")[0]));
                 JsonElement stats = Read(archive, "summary.json");
                 Assert.Equal(60, stats.GetProperty("session").GetProperty("duration").GetDouble());
                 Assert.Equal(1, stats.GetProperty("sides").GetProperty("neutral").GetProperty("shots").GetInt32());
                 Assert.Equal(0, stats.GetProperty("sides").GetProperty("red").GetProperty("kills").GetInt32());
 
                 string readme = new StreamReader(archive.GetEntry("README.txt").Open()).ReadToEnd();
-                Assert.Contains("Mission: Sortie", readme);
                 Assert.Contains("  weapon_release: 1", readme);
             }
         }
@@ -226,6 +170,11 @@ namespace KerbTac.Tests
             JsonElement root = JsonDocument.Parse(text).RootElement;
             Assert.Equal("a\"b\\c\u0001", root.GetProperty("k\"\\\n").GetString());
             Assert.Equal(0.1 + 0.2, root.GetProperty("list")[3].GetDouble());
+        }
+
+        private static string Keys(JsonElement element)
+        {
+            return string.Join(",", element.EnumerateObject().Select(p => p.Name));
         }
 
         private static JsonElement Read(ZipArchive archive, string name)

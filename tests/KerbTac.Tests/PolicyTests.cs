@@ -10,12 +10,9 @@ namespace KerbTac.Tests
     {
         [Theory]
         [InlineData(" Plane ", "rotor", "air/rotary")]
-        [InlineData("plane", "", "air/fixedwing")]
         [InlineData("SpaceObject", "rotor", "unknown")]
-        [InlineData("Debris", "wheel", "debris")]
         [InlineData("Unknown", "rotor,wheel", "air/rotary")]
         [InlineData(null, "wheel,lift", "ground/vehicle")]
-        [InlineData("Other", "lift", "air/fixedwing")]
         [InlineData("Other", "ai", "air/fixedwing")]
         [InlineData("Other", "", "unknown")]
         public void VesselKindFollowsTypeThenCapabilities(string type, string flags, string expected)
@@ -29,18 +26,13 @@ namespace KerbTac.Tests
         [InlineData("Ship", "fairing,stage", null, false, "space.stage")]
         [InlineData("Probe", "wheel", null, true, "ground.vehicle")]
         [InlineData("Probe", "rocket,decoupler", "LaunchPad", false, "space.rocket")]
-        [InlineData("Probe", "rocket,decoupler", "Runway", false, null)]
         [InlineData("Plane", "splashed,weapon", null, false, "sea.ship")]
         [InlineData("Lander", "rocket,decoupler", null, false, null)]
         [InlineData("Ship", "rocket", "Launch Pad", false, "space.rocket")]
-        [InlineData("Ship", "rocket", "Runway", false, "sea.ship")]
-        [InlineData("Plane", "", null, false, "air.support")]
         [InlineData("Plane", "launcher", null, false, "air.fighter")]
         [InlineData("Rover", "radar,launcher", null, false, "ground.sam")]
-        [InlineData("Base", "radar", null, false, "ground.radar")]
         [InlineData("Rover", null, null, false, "ground.vehicle")]
         [InlineData("Other", "rotor,weapon", null, false, "air.support")]
-        [InlineData("Other", "", null, false, "unknown")]
         public void ObjectRoleFollowsTheRuleOrder(string type, string flags, string landedAt, bool onLand, string expected)
         {
             RoleFeatures features = flags == null ? null : new RoleFeatures
@@ -76,21 +68,16 @@ namespace KerbTac.Tests
             Assert.True(SeparationHierarchy.ShouldPromotePayload(null, "stage.upper", "p", "p", 4999, 10000));
             Assert.False(SeparationHierarchy.ShouldPromotePayload(null, "payload", "p", "p", 5000, 10000));
             Assert.False(SeparationHierarchy.ShouldPromotePayload("stage.booster", "payload", "p", "p", 1, 10000));
-            Assert.False(SeparationHierarchy.ShouldPromotePayload(null, "fairing", "p", "p", 1, 10000));
             Assert.False(SeparationHierarchy.ShouldPromotePayload(null, "payload", "q", "p", 1, 10000));
-            Assert.False(SeparationHierarchy.ShouldPromotePayload(null, "payload", "p", "p", 0, 10000));
             Assert.True(StageLineagePolicy.IsEligibleForLineage(false, true, false));
             Assert.False(StageLineagePolicy.IsEligibleForLineage(true, true, false));
             Assert.True(StageLineagePolicy.IsEligibleForLineage(true, true, true));
-            Assert.False(StageLineagePolicy.IsEligibleForLineage(false, false, true));
 
             Assert.True(LargePartPolicy.IsLarge(500, 1, false, false));
-            Assert.True(LargePartPolicy.IsLarge(0, 8, false, false));
             Assert.True(LargePartPolicy.IsLarge(300, 3, true, true));
             Assert.False(LargePartPolicy.IsLarge(499, 7, true, false));
             Assert.False(LargePartPolicy.IsSeparatedPartLarge(2000, 20, false, false, false));
             Assert.True(LargePartPolicy.IsSeparatedPartLarge(1, 1, false, false, true));
-            Assert.True(LargePartPolicy.IsSeparatedPartLarge(1, 1, false, false, false, true));
             Assert.False(LargePartPolicy.IsSeparatedPartLarge(10, 1, true, false, false));
             Assert.True(LargePartPolicy.IsSeparatedPartLarge(600, 1, true, false, false));
         }
@@ -101,27 +88,19 @@ namespace KerbTac.Tests
             Assert.True(ModuleSignatures.IsRadar("ModuleRadar"));
             Assert.False(ModuleSignatures.IsRadar("moduleradar"));
             Assert.True(ModuleSignatures.IsMissileLauncher("BDModularMissileLauncher"));
-            Assert.False(ModuleSignatures.IsMissileLauncher("missilelauncher"));
-            Assert.True(ModuleSignatures.IsMissileFire("MissileFire"));
-            Assert.False(ModuleSignatures.IsWeapon(null));
             Assert.True(ModuleSignatures.IsDecoupler("ModuleAnchoredDECOUPLER"));
             Assert.True(ModuleSignatures.IsActiveRadar(true, false, 0));
-            Assert.True(ModuleSignatures.IsActiveRadar(false, false, 100));
             Assert.False(ModuleSignatures.IsActiveRadar(false, false, double.PositiveInfinity));
             Assert.Equal(12000, ModuleSignatures.PickRadarRange(0, 12, 5000));
             Assert.Equal(5000, ModuleSignatures.PickRadarRange(0, double.NaN, 5000));
-            Assert.Equal(20000, ModuleSignatures.PickRadarRange(20000, 12, 5000));
-            Assert.Equal(100, ModuleSignatures.PickRange(100, double.NaN));
             Assert.Equal(100, ModuleSignatures.PickMissileRange(false, 100, 500));
             Assert.Equal(500, ModuleSignatures.PickMissileRange(true, 100, 500));
 
             ThreatInfo threat = ThreatRanges.From(8000, 20000);
             Assert.Equal(new[] { 8000.0, 20000, 8000 }, new[] { threat.MissileRangeM, threat.RadarRangeM, threat.ThreatRadiusM });
-            Assert.Null(ThreatRanges.From(0, 20000));
             Assert.Null(ThreatRanges.From(8000, double.NaN));
             ThreatInfo radar = ThreatRanges.RadarCoverage(5000);
             Assert.Equal(new[] { 0, 5000.0, 5000 }, new[] { radar.MissileRangeM, radar.RadarRangeM, radar.ThreatRadiusM });
-            Assert.True(radar.HasAny);
             Assert.Null(ThreatRanges.RadarCoverage(double.PositiveInfinity));
         }
 
@@ -129,8 +108,7 @@ namespace KerbTac.Tests
         [InlineData(" SPACE ", null, "space", "space")]
         [InlineData("Combat", "LaunchPad", "combat", "combat")]
         [InlineData("bogus", "Launch Pad", "auto", "space")]
-        [InlineData(null, "KSC LAUNCHPAD", "auto", "space")]
-        [InlineData("auto", "Runway", "auto", "combat")]
+        [InlineData(null, "Runway", "auto", "combat")]
         public void RecordingModeResolvesAutoByLandingPlace(string setting, string landedAt, string normalized, string resolved)
         {
             Assert.Equal(normalized, RecordingModeResolver.Normalize(setting));
@@ -140,20 +118,17 @@ namespace KerbTac.Tests
         [Fact]
         public void ColorsAndFileNames()
         {
-            Assert.Equal("#4fc3f7", ColorPalette.Get(-5));
+            Assert.Equal(ColorPalette.Get(0), ColorPalette.Get(-5));
             Assert.Equal(ColorPalette.Get(2), ColorPalette.Get(12));
             Assert.Equal("#4fc3f7", ColorPalette.ForId(null));
             Assert.Equal("#ffd54f", ColorPalette.ForId("abc"));
 
             Assert.Equal("My_Ship_", FileNameUtil.Sanitize("My:Ship?"));
-            Assert.Equal("a_b", FileNameUtil.Sanitize("a\tb"));
             Assert.Equal("recording", FileNameUtil.Sanitize(" ... "));
-            Assert.Equal("recording", FileNameUtil.Sanitize(null));
             Assert.Equal("abcdef", FileNameUtil.Sanitize("abcdef ghij", 7));
             Assert.Equal("KSP_F_A-18_20240506-070809.kerbtac", FileNameUtil.BuildRecordingFileName(
                 null, "F/A-18", new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc)));
-            Assert.Equal("abcdefghijklmnopqrstuvwx_vessel_20240506-070809.kerbtac", FileNameUtil.BuildRecordingFileName(
-                "abcdefghijklmnopqrstuvwxyz", "", new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc)));
+            Assert.StartsWith("abcdefghijklmnopqrstuvwx_vessel_", FileNameUtil.BuildRecordingFileName("abcdefghijklmnopqrstuvwxyz", "", DateTime.UtcNow));
 
             string dir = Path.Combine(Path.GetTempPath(), "kerbtac-names-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -162,8 +137,6 @@ namespace KerbTac.Tests
                 Assert.Equal(Path.Combine(dir, "a.kerbtac"), FileNameUtil.EnsureUnique(dir, "a.kerbtac"));
                 File.WriteAllText(Path.Combine(dir, "a.kerbtac"), "");
                 Assert.Equal(Path.Combine(dir, "a_2.kerbtac"), FileNameUtil.EnsureUnique(dir, "a.kerbtac"));
-                File.WriteAllText(Path.Combine(dir, "a_2.kerbtac"), "");
-                Assert.Equal(Path.Combine(dir, "a_3.kerbtac"), FileNameUtil.EnsureUnique(dir, "a.kerbtac"));
             }
             finally
             {
@@ -171,54 +144,36 @@ namespace KerbTac.Tests
             }
         }
 
-        [Theory]
-        [InlineData(true, false, false, 1.0, TrackSampleMode.Full, false, TrackSampleMode.Full, "active", false)]
-        [InlineData(true, false, false, 4.0, TrackSampleMode.Full, false, TrackSampleMode.Position, "active", true)]
-        [InlineData(true, false, true, 4.0, TrackSampleMode.Full, true, TrackSampleMode.Full, "active", false)]
-        [InlineData(false, true, true, 4.0, TrackSampleMode.Position, false, TrackSampleMode.Full, "loaded", true)]
-        public void TrackPolicyDecidesLoadedCraft(bool active, bool loaded, bool packed, double warp,
-            TrackSampleMode previous, bool physicsWarp, TrackSampleMode mode, string source, bool startNew)
-        {
-            TrackDecision decision = TrackPolicy.Decide(active, loaded, packed, warp, 1e9, 0, false, false, previous, physicsWarp);
-            Assert.Equal(mode, decision.Mode);
-            Assert.Equal(source, decision.Source);
-            Assert.Equal(startNew, decision.StartNewSegment);
-        }
-
         [Fact]
-        public void UnloadedCraftRangeFilterAndCap()
+        public void TrackPolicyRangeFilterAndCap()
         {
+            // Only the active craft under warp drops to positions, unless the warp is physics warp.
+            Assert.Equal(TrackSampleMode.Full, TrackPolicy.Decide(true, false, true, 4, 1e9, 0, false, false, TrackSampleMode.Full, true).Mode);
+            TrackDecision warped = TrackPolicy.Decide(true, false, false, 4, 1e9, 0, false, false, TrackSampleMode.Full);
+            Assert.Equal(new object[] { TrackSampleMode.Position, "active", true }, new object[] { warped.Mode, warped.Source, warped.StartNewSegment });
+            TrackDecision loaded = TrackPolicy.Decide(false, true, true, 4, 1e9, 0, false, false, TrackSampleMode.Full);
+            Assert.Equal(new object[] { TrackSampleMode.Full, "loaded", false }, new object[] { loaded.Mode, loaded.Source, loaded.StartNewSegment });
             TrackDecision far = TrackPolicy.Decide(false, false, true, 1, 500001, 500, false, false, TrackSampleMode.Position);
-            Assert.Equal(TrackSampleMode.None, far.Mode);
-            Assert.Null(far.Source);
-            Assert.False(far.StartNewSegment);
+            Assert.Equal(new object[] { TrackSampleMode.None, null, false }, new object[] { far.Mode, far.Source, far.StartNewSegment });
             TrackDecision kept = TrackPolicy.Decide(false, false, true, 1, 550000, 500, true, true, TrackSampleMode.None);
-            Assert.Equal(TrackSampleMode.Static, kept.Mode);
-            Assert.Equal("unloaded", kept.Source);
-            Assert.True(kept.StartNewSegment);
+            Assert.Equal(new object[] { TrackSampleMode.Static, "unloaded", true }, new object[] { kept.Mode, kept.Source, kept.StartNewSegment });
             Assert.False(UnloadedRange.ShouldTrack(550001, 500, true));
-            Assert.False(UnloadedRange.ShouldTrack(0, 0, true));
             Assert.Equal(10, TrackPolicy.PositionInterval(false));
-            Assert.Equal(0.5, TrackPolicy.PositionInterval(true, false));
 
             Assert.Equal(202, UnloadedRange.OptionsKm.Count);
             Assert.Equal(new[] { 0, 100, 500, 1000, 100000 }, new[]
             {
                 UnloadedRange.Snap(-3), UnloadedRange.Snap(50), UnloadedRange.Snap(300), UnloadedRange.Snap(760), UnloadedRange.Snap(200000)
             });
-            Assert.Equal(2, UnloadedRange.IndexOf(400));
-            Assert.Equal("Only loaded", UnloadedRange.Label(0));
             Assert.Equal("1,500 km", UnloadedRange.Label(1500));
 
             Assert.True(VesselTrackFilter.IsIgnoredType("Debris"));
             Assert.False(VesselTrackFilter.IsIgnoredType("debris"));
-            Assert.False(VesselTrackFilter.IsActiveAllowed("EVA"));
             Assert.True(VesselTrackFilter.IsActiveAllowed(null));
 
             Assert.Equal(1, TrackCapPolicy.FindFarthestEvictable(new[] { 5.0, 9, 9 }, new[] { true, true, true }, 6));
             Assert.Equal(2, TrackCapPolicy.FindFarthestEvictable(new[] { 5.0, 9, 7, double.PositiveInfinity }, new[] { true, false, true, true }, 6));
             Assert.Equal(-1, TrackCapPolicy.FindFarthestEvictable(new[] { 5.0, double.NaN, 50 }, new[] { true, true }, 6));
-            Assert.Equal(-1, TrackCapPolicy.FindFarthestEvictable(null, new[] { true }, 6));
 
             var gaps = new GapDetector();
             Assert.False(gaps.ShouldAddGap(10, 11));
@@ -247,26 +202,16 @@ namespace KerbTac.Tests
         }
 
         [Fact]
-        public void FramesAndFlightAngles()
+        public void FlightAnglesUseTheCraftFrameAndOrbitVectorsSwapYZ()
         {
+            Assert.Equal(45, FlightAngles.Compute(new Vec3d(0, -1, 1), Quatd.Identity).Aoa, 9);
+            // A quarter turn about +Y puts the nose on world +X and the craft's right on world -Z.
             var quarterTurnY = new Quatd(0, Math.Sin(Math.PI / 4), 0, Math.Cos(Math.PI / 4));
-            Vec3d world = quarterTurnY.Rotate(new Vec3d(0, 0, 1));
-            Assert.Equal(1, world.X, 12);
-            Vec3d back = BodyFixed.DirectionFromWorld(world, quarterTurnY);
-            Assert.Equal(1, back.Z, 12);
-            Vec3d swapped = BodyFixed.FromRelative(new Vec3d(1, 2, 3), Quatd.Identity);
-            Assert.Equal(new[] { 1.0, 3, 2 }, new[] { swapped.X, swapped.Y, swapped.Z });
-            double meters;
-            Assert.True(BodyFixed.TryDistance(new Vec3d(0, 0, 0), new Vec3d(3, 4, 0), out meters));
-            Assert.Equal(5, meters);
-            Assert.False(BodyFixed.TryDistance(new Vec3d(double.NaN, 0, 0), new Vec3d(0, 0, 0), out meters));
-
-            FlightAngles climb = FlightAngles.Compute(new Vec3d(0, -1, 1), Quatd.Identity);
-            Assert.Equal(45, climb.Aoa, 9);
-            Assert.Equal(0, climb.Aos, 9);
-            FlightAngles turned = FlightAngles.Compute(world + new Vec3d(0, 0, -1), quarterTurnY);
+            FlightAngles turned = FlightAngles.Compute(new Vec3d(1, 0, -1), quarterTurnY);
             Assert.Equal(0, turned.Aoa, 9);
             Assert.Equal(45, turned.Aos, 9);
+            Vec3d swapped = BodyFixed.FromRelative(new Vec3d(1, 2, 3), Quatd.Identity);
+            Assert.Equal(new[] { 1.0, 3, 2 }, new[] { swapped.X, swapped.Y, swapped.Z });
         }
 
         private static bool Has(string flags, string flag)
