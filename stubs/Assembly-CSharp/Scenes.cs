@@ -1,5 +1,5 @@
-// Stand-in for the game's add-on loading and scene switching (KSPAddon, HighLogic, Versioning),
-// plus the AddonLoader driver that does the game's part of it. It is not the real game: it loads
+// Stand-in for the game's add-on loading and scene switching (KSPAddon, HighLogic, Versioning,
+// AssemblyLoader), plus the AddonLoader driver that does the game's part of it. It is not the real game: it loads
 // plug-in DLLs, starts their [KSPAddon] components per scene and runs them in the engine loop.
 using System;
 using System.Collections.Generic;
@@ -59,11 +59,29 @@ public static class Versioning
 }
 
 /// <summary>
+/// The game's list of loaded plug-in assemblies, through which plug-ins find each other.
+/// AddonLoader fills it.
+/// </summary>
+public static class AssemblyLoader
+{
+    public class LoadedAssembly
+    {
+        public Assembly assembly;
+
+        internal LoadedAssembly(Assembly assembly)
+        {
+            this.assembly = assembly;
+        }
+    }
+
+    public static readonly List<LoadedAssembly> loadedAssemblies = new List<LoadedAssembly>();
+}
+
+/// <summary>
 /// Driver: the game's add-on loader and scene switcher.
 /// </summary>
 public static class AddonLoader
 {
-    private static readonly List<Assembly> Assemblies = new List<Assembly>();
     private static readonly HashSet<Type> CreatedOnce = new HashSet<Type>();
 
     static AddonLoader()
@@ -107,8 +125,29 @@ public static class AddonLoader
     /// </summary>
     public static void Register(Assembly assembly)
     {
-        if (!Assemblies.Contains(assembly))
-            Assemblies.Add(assembly);
+        if (IndexOf(assembly) < 0)
+            AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(assembly));
+    }
+
+    /// <summary>
+    /// Uninstalls a registered plug-in, so a test can run without an add-on another test installed
+    /// (tests share one process).
+    /// </summary>
+    public static void Unregister(Assembly assembly)
+    {
+        int index = IndexOf(assembly);
+        if (index >= 0)
+            AssemblyLoader.loadedAssemblies.RemoveAt(index);
+    }
+
+    private static int IndexOf(Assembly assembly)
+    {
+        for (int i = 0; i < AssemblyLoader.loadedAssemblies.Count; i++)
+        {
+            if (AssemblyLoader.loadedAssemblies[i].assembly == assembly)
+                return i;
+        }
+        return -1;
     }
 
     /// <summary>
@@ -123,9 +162,9 @@ public static class AddonLoader
             scene == KSPAddon.Startup.Flight ? new KSP.UI.Screens.ApplicationLauncher() : null;
         HighLogic.LoadedScene = ToGameScene(scene);
 
-        foreach (Assembly assembly in Assemblies)
+        foreach (AssemblyLoader.LoadedAssembly loaded in AssemblyLoader.loadedAssemblies)
         {
-            foreach (Type type in LoadableTypes(assembly))
+            foreach (Type type in LoadableTypes(loaded.assembly))
             {
                 if (type == null || type.IsAbstract || !typeof(MonoBehaviour).IsAssignableFrom(type))
                     continue;

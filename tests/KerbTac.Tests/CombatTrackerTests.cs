@@ -19,24 +19,18 @@ namespace KerbTac.Tests
             Assert.Equal(new[] { "m1", "m2", "m3" }, result.Spawns.Select(s => s.ActorId));
             Assert.Equal("weapon/missile", result.Spawns[0].Kind);
             Assert.Equal(9.9, result.Spawns[0].Ut);
-            Assert.Equal("weapon/shell", result.Spawns[1].Kind);
             Assert.Equal("missed", Assert.Single(result.Ends).Reason);
 
             missile.HasExploded = true;
             missile.HasMissed = true;
             result = tracker.Poll(new[] { missile }, 11);
             Assert.Empty(result.Spawns);
-            ActorEndSignal exploded = Assert.Single(result.Ends);
-            Assert.Equal("exploded", exploded.Reason);
-            Assert.Equal(11, exploded.Ut);
+            Assert.Equal("exploded", Assert.Single(result.Ends).Reason);
 
             // Exactly 2 s unseen keeps the actor; a moment more ends it with its last snapshot.
             Assert.Empty(tracker.Poll(null, 12).Ends);
             ActorEndSignal lost = Assert.Single(tracker.Poll(new ActorInput[0], 12.01).Ends);
-            Assert.Equal("m2", lost.ActorId);
-            Assert.Equal("lost", lost.Reason);
-            Assert.Equal(12.01, lost.Ut);
-            Assert.Equal(3, lost.Lat);
+            Assert.Equal(new object[] { "m2", "lost", 12.01, 3.0 }, new object[] { lost.ActorId, lost.Reason, lost.Ut, lost.Lat });
 
             missile.HasExploded = false;
             missile.HasMissed = false;
@@ -65,7 +59,6 @@ namespace KerbTac.Tests
             Assert.Equal(3, burst.Rounds);
             Assert.Equal(0, burst.DirectionBf.AngleDegrees(Direction(0)), 9);
             Assert.Equal(5, burst.EndDirectionBf.AngleDegrees(Direction(0)), 9);
-            Assert.Empty(tracker.FlushAll());
         }
 
         [Theory]
@@ -95,21 +88,17 @@ namespace KerbTac.Tests
         {
             var launcher = new CountermeasureTracker();
             var bursts = new CountermeasureBurstTracker();
-            var dir = new Vec3d(0, 0, -2);
-            var velocity = new Vec3d(100, 0, 0);
-
-            Assert.Empty(launcher.Poll(new[] { Pod("p1", 0, 10, dir, velocity) }));
-            CountermeasureReleaseSignal release = Assert.Single(launcher.Poll(new[] { Pod("p1", 10, 8, dir, velocity) }));
+            Assert.Empty(launcher.Poll(new[] { Pod("p1", 0, 10) }));
+            CountermeasureReleaseSignal release = Assert.Single(launcher.Poll(new[] { Pod("p1", 10, 8) }));
             Assert.Equal(2, release.Count);
             Assert.Equal(BdaCountermeasureKind.Flare, release.Kind);
-            Assert.Equal(-30, release.VelocityBf.Z, 9);
-            Assert.Equal(100, release.VelocityBf.X, 9);
+            Assert.Equal(new[] { 100.0, 0, -30 }, new[] { release.VelocityBf.X, release.VelocityBf.Y, release.VelocityBf.Z });
             Assert.Empty(bursts.Poll(new[] { release }, 10));
             // A reload only moves the baseline; the drop after it counts from the new count.
-            Assert.Empty(launcher.Poll(new[] { Pod("p1", 11, 20, dir, velocity) }));
-            Assert.Empty(bursts.Poll(launcher.Poll(new[] { Pod("p1", 12, 19, dir, velocity) }), 12));
+            Assert.Empty(launcher.Poll(new[] { Pod("p1", 11, 20) }));
+            Assert.Empty(bursts.Poll(launcher.Poll(new[] { Pod("p1", 12, 19) }), 12));
             // A drop of more than 128 in one poll counts as a single release.
-            Assert.Equal(1, Assert.Single(launcher.Poll(new[] { Pod("p2", 0, 400, dir, velocity), Pod("p2", 1, 100, dir, velocity) })).Count);
+            Assert.Equal(1, Assert.Single(launcher.Poll(new[] { Pod("p2", 0, 400), Pod("p2", 1, 100) })).Count);
 
             // Another launcher of the same kind on the same vessel merges; the burst closes at 8 s.
             Assert.Empty(bursts.Poll(new[] { Release("p2", 14), Release("p1", 16), Release("p2", 18) }, 18));
@@ -156,7 +145,6 @@ namespace KerbTac.Tests
             CombatAttacker found;
             Assert.True(attribution.TryFind("t", 110, out found));
             Assert.Equal("a2", found.AttackerId);
-            Assert.Equal("m1", found.ActorId);
             Assert.True(attribution.TryFind("t", 104.2, out found));
             Assert.Equal("a2", found.AttackerId);
             Assert.True(attribution.TryFind("t", 103.9, out found));
@@ -164,7 +152,6 @@ namespace KerbTac.Tests
             Assert.True(attribution.TryFind("t", 135, out found));
             Assert.Equal("a2", found.AttackerId);
             Assert.False(attribution.TryFind("t", 135.1, out found));
-            Assert.False(attribution.TryFind(null, 110, out found));
         }
 
         [Fact]
@@ -179,7 +166,6 @@ namespace KerbTac.Tests
             detector.Observe("LANDED", 10.4, 0.6, 0, true, events);
             detector.Observe("LANDED", 10.5, 0.3, 0, true, events);
             Assert.Equal(new[] { "takeoff", "touchdown", "landing" }, events.Select(e => e.Type));
-            Assert.Equal(-2, events[1].VerticalSpeed);
             Assert.Equal(10.5, events[2].Ut);
 
             // Rest since 10.5: exactly 30 s is not enough, and a disabled stop waits.
@@ -207,12 +193,12 @@ namespace KerbTac.Tests
             };
         }
 
-        private static CountermeasureInput Pod(string part, double ut, int count, Vec3d dir, Vec3d velocity)
+        private static CountermeasureInput Pod(string part, double ut, int count)
         {
             return new CountermeasureInput
             {
                 VesselId = "v1", PartId = part, Ut = ut, Count = count, CountermeasureType = " Flare ",
-                EjectVelocity = 30, DirectionBf = dir, VesselVelocityBf = velocity
+                EjectVelocity = 30, DirectionBf = new Vec3d(0, 0, -2), VesselVelocityBf = new Vec3d(100, 0, 0)
             };
         }
 

@@ -122,6 +122,8 @@ namespace KerbTac.Tests
             Assert.Equal(ColorPalette.Get(2), ColorPalette.Get(12));
             Assert.Equal("#4fc3f7", ColorPalette.ForId(null));
             Assert.Equal("#ffd54f", ColorPalette.ForId("abc"));
+            // This vessel id hashes to int.MinValue.
+            Assert.Equal(ColorPalette.Get(8), ColorPalette.ForId("00000000-0000-0000-0000-00015c33621f"));
 
             Assert.Equal("My_Ship_", FileNameUtil.Sanitize("My:Ship?"));
             Assert.Equal("recording", FileNameUtil.Sanitize(" ... "));

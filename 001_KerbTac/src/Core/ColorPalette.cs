@@ -29,7 +29,8 @@ namespace KerbTac.Core
             {
                 hash = unchecked(hash * 31 + vesselId[i]);
             }
-            return Get(Math.Abs(hash));
+            // Widened first: the absolute value of int.MinValue does not fit in an int.
+            return Get((int)(Math.Abs((long)hash) % Colors.Length));
         }
     }
 }
