@@ -46,6 +46,18 @@ namespace KerbTac.Recorder
         /// </summary>
         private const double JumpMetersPerSecond = 10000.0;
 
+        /// <summary>
+        /// A craft that appears this close, in metres, to a tracked craft right after a staging,
+        /// decoupling or undocking split from it.
+        /// </summary>
+        private const double SeparationMeters = 500.0;
+
+        /// <summary>
+        /// A missile that detonates this close, in metres, to its target hit it; further out it
+        /// was a proximity detonation.
+        /// </summary>
+        private const double DirectHitMeters = 20.0;
+
         private readonly KerbTacSettings _settings;
         private readonly EventRecorder _events = new EventRecorder();
         private readonly PartStateWatcher _partWatcher = new PartStateWatcher();
@@ -57,6 +69,23 @@ namespace KerbTac.Recorder
         private readonly List<VesselTrackState> _tracks = new List<VesselTrackState>();
         private readonly List<OrbitSpan> _orbitSpans = new List<OrbitSpan>();
         private readonly System.Diagnostics.Stopwatch _captureClock = new System.Diagnostics.Stopwatch();
+        private readonly HashSet<Guid> _presentAtStart = new HashSet<Guid>();
+        private readonly HashSet<Guid> _lineageChecked = new HashSet<Guid>();
+        private readonly HashSet<Guid> _rejectedSeparations = new HashSet<Guid>();
+        /// <summary>UT of each separation event that dropped a stage, oldest first.</summary>
+        private readonly List<double> _stageSeparations = new List<double>();
+        private readonly HealthDropTracker _healthDrops = new HealthDropTracker();
+        private readonly CombatAttribution _attribution = new CombatAttribution();
+        private readonly CountermeasureBurstTracker _countermeasureBursts = new CountermeasureBurstTracker();
+        private readonly List<GunfireBurstSignal> _gunfire = new List<GunfireBurstSignal>();
+        private readonly List<CountermeasureReleaseSignal> _releases = new List<CountermeasureReleaseSignal>();
+        private readonly List<ActorTrackState> _actors = new List<ActorTrackState>();
+        private List<EffectInfo> _effects = new List<EffectInfo>();
+        private List<RadarLockInfo> _locks = new List<RadarLockInfo>();
+        private IBdaAdapter _bda = new NullBdaAdapter();
+        private BdaCombatAdapter _combat;
+        private double _lastStageUt = double.NegativeInfinity;
+        private int _lastStage = -1;
 
         private Vessel _armed;
         private Vessel _active;
@@ -168,6 +197,15 @@ namespace KerbTac.Recorder
                 _lastTickUt = ut;
                 _active = vessel;
                 _armed = null;
+                _presentAtStart.Clear();
+                _lineageChecked.Clear();
+                _rejectedSeparations.Clear();
+                _stageSeparations.Clear();
+                _lastStageUt = double.NegativeInfinity;
+                _lastStage = -1;
+                for (int i = 0; i < FlightGlobals.Vessels.Count; i++)
+                    _presentAtStart.Add(FlightGlobals.Vessels[i].id);
+                StartCombat();
                 UnloadedPositionSampler.ObserveBodyRotation(vessel.mainBody, ut, true);
                 VesselTrackState track = AddTrack(vessel, "active", TrackSampleMode.Full);
                 _events.Add(EventTypes.FlightStart, ut, vessel).WithData("reason", JsonValue.Str(reason));
@@ -194,6 +232,7 @@ namespace KerbTac.Recorder
             try
             {
                 _lastTickUt = ut;
+                StopCombat();
                 _events.Add(EventTypes.FlightEnd, ut, _active).WithData("reason", JsonValue.Str(reason));
                 _session.EndUt = ut;
                 _session.EndWallUtc = DateTime.UtcNow;
@@ -211,7 +250,11 @@ namespace KerbTac.Recorder
                     Stats = new Dictionary<string, VesselSummaryStats>(),
                     Bodies = _bodies,
                     Events = _events.Sorted(),
+                    Effects = _effects,
+                    Locks = _locks,
                 };
+                for (int i = 0; i < _actors.Count; i++)
+                    job.Actors.Add(_actors[i].Info);
                 for (int i = 0; i < _orbitSpans.Count; i++)
                     CloseOrbitSpan(_orbitSpans[i]);
                 for (int i = 0; i < _tracks.Count; i++)
@@ -317,6 +360,8 @@ namespace KerbTac.Recorder
                     continue;
                 Consider(vessel, ut);
             }
+            if (State == RecorderState.Recording)
+                PollCombat(ut);
         }
 
         /// <summary>
@@ -351,6 +396,11 @@ namespace KerbTac.Recorder
             if (State != RecorderState.Recording || track == null || track.Retired)
                 return;
             _events.RecordDestroyed(vessel, vessel == _active, reason);
+            // A kill needs an attacker within the attribution window; a plain crash is no kill.
+            CombatAttacker attacker;
+            if (_attribution.TryFind(track.Info.Id, Planetarium.GetUniversalTime(), out attacker))
+                _events.RecordKill(vessel, attacker.AttackerId, attacker.Weapon, attacker.ActorId);
+            _healthDrops.Remove(track.Info.Id);
             Retire(track);
         }
 
@@ -366,7 +416,9 @@ namespace KerbTac.Recorder
         {
             if (State != RecorderState.Recording)
                 return;
-            _events.Add(EventTypes.Stage, Planetarium.GetUniversalTime(), _active)
+            _lastStageUt = Planetarium.GetUniversalTime();
+            _lastStage = stage;
+            _events.Add(EventTypes.Stage, _lastStageUt, _active)
                 .WithData("stage", JsonValue.Num(stage));
         }
 
@@ -436,7 +488,12 @@ namespace KerbTac.Recorder
         private void Consider(Vessel vessel, double ut)
         {
             VesselTrackState track = Find(vessel);
-            if (track == null && VesselTrackFilter.IsIgnoredType(vessel.vesselType.ToString()))
+            // A craft that appeared during the recording is looked at once as a separated piece.
+            if (track == null && !_presentAtStart.Contains(vessel.id) && _lineageChecked.Add(vessel.id))
+                track = Separate(vessel, ut);
+            if (track == null && (_rejectedSeparations.Contains(vessel.id)
+                || VesselTrackFilter.IsIgnoredType(vessel.vesselType.ToString())
+                || ScanParts(vessel).IsTransientActor))
                 return;
             double distance = UnloadedPositionSampler.DistanceMeters(_active, vessel, ut);
             if (track == null)
@@ -496,6 +553,8 @@ namespace KerbTac.Recorder
                 _captureClock.Stop();
                 _captureMilliseconds += _captureClock.Elapsed.TotalMilliseconds;
                 _captureCount++;
+                ObserveCombatState(track, ut);
+                BdaSampleHealth.Apply(ref sample, _bda.IsAvailable, track.Bda.Health);
                 Append(track, sample);
                 if (vessel == _active)
                     ObserveActive(vessel, ut);
@@ -675,6 +734,7 @@ namespace KerbTac.Recorder
             };
             _tracks.Add(track);
             StartSegment(track);
+            ObserveCombatState(track, Planetarium.GetUniversalTime());
             return track;
         }
 
@@ -848,36 +908,7 @@ namespace KerbTac.Recorder
         {
             string id = vessel.id.ToString();
             string type = vessel.vesselType.ToString();
-            RoleFeatures features = new RoleFeatures
-            {
-                StartedSplashed = vessel.situation == Vessel.Situations.SPLASHED,
-            };
-            bool lifting = false, fireControl = false, pilotAi = false;
-            if (vessel.parts != null)
-                for (int p = 0; p < vessel.parts.Count; p++)
-                {
-                    Part part = vessel.parts[p];
-                    if (part == null || part.Modules == null)
-                        continue;
-                    for (int m = 0; m < part.Modules.Count; m++)
-                    {
-                        if (part.Modules[m] == null)
-                            continue;
-                        string name = part.Modules[m].GetType().Name;
-                        features.IsFairing |= name.IndexOf("Fairing", StringComparison.OrdinalIgnoreCase) >= 0;
-                        features.HasRadar |= ModuleSignatures.IsRadar(name);
-                        features.HasLauncher |= ModuleSignatures.IsMissileLauncher(name);
-                        features.HasWeapon |= ModuleSignatures.IsWeapon(name);
-                        features.HasWheel |= name.IndexOf("Wheel", StringComparison.OrdinalIgnoreCase) >= 0;
-                        features.HasRotor |= name.IndexOf("Rotor", StringComparison.OrdinalIgnoreCase) >= 0;
-                        features.HasRocketEngine |= name.IndexOf("ModuleEngines", StringComparison.OrdinalIgnoreCase) >= 0;
-                        features.HasDecoupler |= ModuleSignatures.IsDecoupler(name);
-                        lifting |= name.IndexOf("LiftingSurface", StringComparison.OrdinalIgnoreCase) >= 0;
-                        fireControl |= ModuleSignatures.IsMissileFire(name);
-                        pilotAi |= name.IndexOf("PilotAI", StringComparison.OrdinalIgnoreCase) >= 0;
-                    }
-                }
-            bool onLand = vessel.situation == Vessel.Situations.LANDED || vessel.situation == Vessel.Situations.PRELAUNCH;
+            CraftParts parts = ScanParts(vessel);
             return new VesselInfo
             {
                 Id = id,
@@ -885,13 +916,440 @@ namespace KerbTac.Recorder
                 Type = type,
                 Body = BodyCatalog.BodyName(vessel.mainBody),
                 Color = ColorPalette.ForId(id),
-                Kind = VesselKindClassifier.Classify(type, features.HasRotor, features.HasWheel, lifting, fireControl, pilotAi),
-                ModelRole = ObjectRoleClassifier.Classify(type, features, vessel.landedAt, onLand),
+                Kind = VesselKindClassifier.Classify(type, parts.Roles.HasRotor, parts.Roles.HasWheel, parts.Lifting,
+                    parts.FireControl, parts.PilotAi),
+                ModelRole = ModelRole(vessel, parts),
                 Threat = ThreatRangeReader.Read(vessel),
                 PartCount = vessel.parts != null ? vessel.parts.Count : 0,
                 CrewCount = vessel.GetCrewCount(),
                 RootPart = vessel.rootPart != null ? VesselSampler.PartName(vessel.rootPart) : null,
             };
+        }
+
+        private static string ModelRole(Vessel vessel, CraftParts parts)
+        {
+            bool onLand = vessel.situation == Vessel.Situations.LANDED || vessel.situation == Vessel.Situations.PRELAUNCH;
+            return ObjectRoleClassifier.Classify(vessel.vesselType.ToString(), parts.Roles, vessel.landedAt, onLand);
+        }
+
+        /// <summary>What a craft's parts and modules say about it, read by module type name.</summary>
+        private sealed class CraftParts
+        {
+            public readonly RoleFeatures Roles = new RoleFeatures();
+            public bool Lifting;
+            public bool FireControl;
+            public bool PilotAi;
+            public bool Missile;
+            public bool Command;
+            public bool FuelTank;
+            public bool Docking;
+
+            /// <summary>A missile without fire control of its own lives only until it hits.</summary>
+            public bool IsTransientActor { get { return ActorClassifier.IsTransientActor(Missile, FireControl || PilotAi); } }
+        }
+
+        private static CraftParts ScanParts(Vessel vessel)
+        {
+            CraftParts parts = new CraftParts();
+            parts.Roles.StartedSplashed = vessel.situation == Vessel.Situations.SPLASHED;
+            if (vessel.parts == null)
+                return parts;
+            for (int p = 0; p < vessel.parts.Count; p++)
+            {
+                Part part = vessel.parts[p];
+                if (part == null)
+                    continue;
+                if (part.Resources != null)
+                    foreach (PartResource resource in part.Resources)
+                        parts.FuelTank |= resource != null && (resource.resourceName == "LiquidFuel"
+                            || resource.resourceName == "Oxidizer" || resource.resourceName == "SolidFuel");
+                if (part.Modules == null)
+                    continue;
+                for (int m = 0; m < part.Modules.Count; m++)
+                {
+                    if (part.Modules[m] == null)
+                        continue;
+                    string name = part.Modules[m].GetType().Name;
+                    parts.Roles.IsFairing |= Has(name, "Fairing");
+                    parts.Roles.HasRadar |= ModuleSignatures.IsRadar(name);
+                    parts.Roles.HasLauncher |= ModuleSignatures.IsMissileLauncher(name);
+                    parts.Roles.HasWeapon |= ModuleSignatures.IsWeapon(name);
+                    parts.Roles.HasWheel |= Has(name, "Wheel");
+                    parts.Roles.HasRotor |= Has(name, "Rotor");
+                    parts.Roles.HasRocketEngine |= Has(name, "ModuleEngines");
+                    parts.Roles.HasDecoupler |= ModuleSignatures.IsDecoupler(name);
+                    parts.Lifting |= Has(name, "LiftingSurface");
+                    parts.FireControl |= ModuleSignatures.IsMissileFire(name);
+                    parts.PilotAi |= Has(name, "PilotAI");
+                    parts.Missile |= ModuleSignatures.IsMissileLauncher(name) || name == "MissileBase";
+                    parts.Command |= Has(name, "ModuleCommand");
+                    parts.Docking |= Has(name, "DockingNode");
+                }
+            }
+            return parts;
+        }
+
+        private static bool Has(string typeName, string part)
+        {
+            return typeName.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>
+        /// A new craft next to a tracked one, right after a staging, a decoupling or an undocking,
+        /// split from it. A large enough piece is recorded as a craft of its own with its lineage;
+        /// a small one never is. Returns null when the craft is not recorded this way.
+        /// </summary>
+        private VesselTrackState Separate(Vessel vessel, double ut)
+        {
+            VesselTrackState parent = null;
+            double nearest = SeparationMeters;
+            for (int i = 0; i < _tracks.Count; i++)
+            {
+                double distance = UnloadedPositionSampler.DistanceMeters(_tracks[i].Vessel, vessel, ut);
+                if (!_tracks[i].Retired && distance <= nearest)
+                {
+                    nearest = distance;
+                    parent = _tracks[i];
+                }
+            }
+            CraftParts parts = ScanParts(vessel);
+            bool docked = parts.Docking && vessel.vesselType != VesselType.Debris;
+            bool split = ut - _lastStageUt <= SeparationHierarchy.SameEventSeconds || parts.Roles.HasDecoupler || docked;
+            if (parent == null || !split || !StageLineagePolicy.IsEligibleForLineage(false, vessel.loaded, docked))
+                return null;
+
+            double massKg = vessel.GetTotalMass() * 1000.0;
+            int partCount = vessel.parts != null ? vessel.parts.Count : 0;
+            if (!LargePartPolicy.IsSeparatedPartLarge(massKg, partCount, parts.FuelTank, parts.Roles.HasRocketEngine,
+                parts.Roles.IsFairing, parts.Command))
+            {
+                _rejectedSeparations.Add(vessel.id);
+                Log.Info("Separated part " + vessel.vesselName + " is too small to record");
+                return null;
+            }
+
+            // Pieces that separate within a few seconds of each other belong to one event, and
+            // count as one earlier stage for the pieces after them.
+            bool sameEvent = _stageSeparations.Count > 0
+                && SeparationHierarchy.IsSameSeparationEvent(ut, _stageSeparations[_stageSeparations.Count - 1]);
+            int priorStages = sameEvent ? _stageSeparations.Count - 1 : _stageSeparations.Count;
+            string role = StageRoleAssigner.Assign(parts.Roles.IsFairing, parts.FuelTank && !parts.Roles.HasRocketEngine,
+                docked, parts.Command && !parts.Roles.HasRocketEngine, priorStages);
+            if (SeparationHierarchy.ShouldPromotePayload(null, role, parent.Info.Id, parent.Info.Id, massKg,
+                parent.Vessel.GetTotalMass() * 1000.0))
+                role = "payload";
+            if (role.StartsWith("stage.", StringComparison.Ordinal) && !sameEvent)
+                _stageSeparations.Add(ut);
+
+            VesselTrackState track = AddTrack(vessel, "loaded", TrackSampleMode.Full);
+            track.Info.Role = role;
+            track.Info.ParentId = parent.Info.Id;
+            track.Info.StageIndex = _lastStage;
+            track.Info.SeparatedUt = ut;
+            parts.Roles.IsStage = role.StartsWith("stage.", StringComparison.Ordinal);
+            track.Info.ModelRole = ModelRole(vessel, parts);
+            // The parent lost the piece's parts, so its model role is read again by the same rules.
+            parent.Info.ModelRole = ModelRole(parent.Vessel, ScanParts(parent.Vessel));
+            Log.Info("Recording separated " + role + " " + vessel.vesselName + " from " + parent.Info.Name);
+            return track;
+        }
+
+        /// <summary>
+        /// Builds the combat adapters over the game's loaded plug-ins; without the combat add-on
+        /// they stay silent, and the window says so.
+        /// </summary>
+        private void StartCombat()
+        {
+            List<System.Reflection.Assembly> assemblies = new List<System.Reflection.Assembly>();
+            for (int i = 0; i < AssemblyLoader.loadedAssemblies.Count; i++)
+                assemblies.Add(AssemblyLoader.loadedAssemblies[i].assembly);
+            BdaReflectionAdapter reflection = new BdaReflectionAdapter(assemblies, Planetarium.GetUniversalTime, Log.Warn);
+            _bda = reflection.IsAvailable ? (IBdaAdapter)reflection : new NullBdaAdapter();
+            _combat = new BdaCombatAdapter(assemblies);
+            BdaStatus = reflection.IsAvailable || _combat.IsAvailable ? "active" : "absent";
+            _healthDrops.Clear();
+            _attribution.Clear();
+            _countermeasureBursts.Reset();
+            _actors.Clear();
+            _effects = new List<EffectInfo>();
+            _locks = new List<RadarLockInfo>();
+        }
+
+        /// <summary>Closes the adapters and flushes what their trackers still hold.</summary>
+        private void StopCombat()
+        {
+            RecordGunfire(_combat.Stop());
+            RecordCountermeasures(_countermeasureBursts.FlushAll());
+            BdaReflectionAdapter reflection = _bda as BdaReflectionAdapter;
+            if (reflection != null)
+                reflection.Stop();
+            DrainLocksAndEffects();
+        }
+
+        /// <summary>
+        /// The team, side, health and primary weapon of a tracked craft. A team that changes
+        /// during the recording is an event of its own.
+        /// </summary>
+        private void ObserveCombatState(VesselTrackState track, double ut)
+        {
+            BdaVesselSnapshot snapshot = _bda.Snapshot(track.Vessel);
+            VesselInfo info = track.Info;
+            if (info.Team != null && snapshot.Team != info.Team)
+                _events.Add(EventTypes.TeamChange, ut, track.Vessel)
+                    .WithData("from", JsonValue.Str(info.Team))
+                    .WithData("to", JsonValue.Str(snapshot.Team));
+            track.Bda = snapshot;
+            info.Team = snapshot.Team;
+            info.Side = snapshot.Side;
+            if (!_bda.IsAvailable || float.IsNaN(snapshot.Health))
+                return;
+            info.Health = snapshot.Health;
+            info.Loadout = snapshot.PrimaryWeapon != null ? new List<string> { snapshot.PrimaryWeapon } : null;
+
+            IReadOnlyList<HealthDropSignal> drops = _healthDrops.Poll(
+                new[] { new HealthInput { VesselId = info.Id, Ut = ut, Health = snapshot.Health } }, ut);
+            for (int i = 0; i < drops.Count; i++)
+            {
+                KerbTacEvent hit = _events.Add(EventTypes.Hit, ut, track.Vessel).WithData("health", JsonValue.Num(drops[i].After));
+                hit.TargetId = info.Id;
+                hit.Damage = drops[i].Damage;
+                CombatAttacker attacker;
+                if (!_attribution.TryFind(info.Id, ut, out attacker))
+                    continue;
+                hit.WithSource(attacker.AttackerId);
+                if (attacker.Weapon != null)
+                    hit.WithWeapon(attacker.Weapon);
+                if (attacker.ActorId != null)
+                    hit.WithData("actorId", JsonValue.Str(attacker.ActorId));
+            }
+        }
+
+        /// <summary>
+        /// Hands the combat add-on's signals on to the recording each tick: gunfire and
+        /// countermeasure bursts, missiles as actors, closed radar locks and effects.
+        /// </summary>
+        private void PollCombat(double ut)
+        {
+            if (_active.mainBody != null && _active.mainBody.bodyTransform != null)
+                _combat.SetBodyRotation(BodyCatalog.ToQuatd(_active.mainBody.bodyTransform.rotation));
+            List<Vessel> loaded = new List<Vessel>();
+            for (int i = 0; i < _tracks.Count; i++)
+                if (!_tracks[i].Retired && _tracks[i].Vessel.loaded)
+                    loaded.Add(_tracks[i].Vessel);
+            _gunfire.Clear();
+            _releases.Clear();
+            _combat.PollCombat(loaded, ut, _gunfire, _releases);
+            RecordGunfire(_gunfire);
+            if (_settings.RecordCombatDetail)
+                for (int i = 0; i < _releases.Count; i++)
+                    AddReleaseEffect(_releases[i]);
+            RecordCountermeasures(_countermeasureBursts.Poll(_releases, ut));
+
+            ActorPollResult actors = _combat.PollActors(ut);
+            for (int i = 0; i < actors.Spawns.Count; i++)
+                StartActor(actors.Spawns[i]);
+            for (int i = 0; i < _actors.Count; i++)
+            {
+                ActorTrackState actor = _actors[i];
+                if (actor.Vessel == null || ut - actor.LastSampleUt < _sampleInterval - 1e-6)
+                    continue;
+                actor.Info.Samples.Add(VesselSampler.Capture(actor.Vessel, ut));
+                actor.LastSampleUt = ut;
+            }
+            for (int i = 0; i < actors.Ends.Count; i++)
+                EndActor(actors.Ends[i]);
+            DrainLocksAndEffects();
+        }
+
+        private VesselTrackState FindById(string id)
+        {
+            for (int i = 0; i < _tracks.Count; i++)
+                if (_tracks[i].Info.Id == id)
+                    return _tracks[i];
+            return null;
+        }
+
+        /// <summary>
+        /// Gunfire and countermeasures count as an engagement of the firing craft's locked target,
+        /// so later damage to that target is credited to it.
+        /// </summary>
+        private string RecordAttack(string vesselId, string weapon, double ut)
+        {
+            VesselTrackState track = FindById(vesselId);
+            string target = track != null ? track.Bda.LockedTargetId : null;
+            _attribution.Record(vesselId, target, weapon, null, ut);
+            return target;
+        }
+
+        private void RecordGunfire(IReadOnlyList<GunfireBurstSignal> bursts)
+        {
+            for (int i = 0; i < bursts.Count; i++)
+            {
+                GunfireBurstSignal burst = bursts[i];
+                string weapon = burst.WeaponType ?? burst.Ammo;
+                string target = RecordAttack(burst.VesselId, weapon, burst.EndUt);
+                VesselTrackState shooter = FindById(burst.VesselId);
+                if (!_settings.RecordGunfire || shooter == null)
+                    continue;
+                KerbTacEvent evt = _events.Add(EventTypes.Gunfire, burst.StartUt, shooter.Vessel)
+                    .WithSource(burst.VesselId)
+                    .WithData("rounds", JsonValue.Num(burst.Rounds))
+                    .WithData("duration", JsonValue.Num(burst.EndUt - burst.StartUt));
+                if (weapon != null)
+                    evt.WithWeapon(weapon);
+                evt.TargetId = target;
+            }
+        }
+
+        private void RecordCountermeasures(IReadOnlyList<CountermeasureReleaseSignal> bursts)
+        {
+            for (int i = 0; i < bursts.Count; i++)
+            {
+                CountermeasureReleaseSignal burst = bursts[i];
+                string name = BdaCombatKinds.CountermeasureName(burst.Kind);
+                RecordAttack(burst.VesselId, name, burst.EndUt);
+                VesselTrackState dropper = FindById(burst.VesselId);
+                if (!_settings.RecordCombatDetail || dropper == null)
+                    continue;
+                string type = burst.Kind == BdaCountermeasureKind.Chaff ? EventTypes.Chaff
+                    : burst.Kind == BdaCountermeasureKind.Flare ? EventTypes.Flare : EventTypes.Countermeasure;
+                _events.Add(type, burst.Ut, dropper.Vessel)
+                    .WithSource(burst.VesselId)
+                    .WithWeapon(name)
+                    .WithData("count", JsonValue.Num(burst.Count))
+                    .WithData("duration", JsonValue.Num(burst.EndUt - burst.Ut));
+            }
+        }
+
+        private void AddReleaseEffect(CountermeasureReleaseSignal release)
+        {
+            VesselTrackState dropper = FindById(release.VesselId);
+            CelestialBody body = dropper != null ? dropper.Vessel.mainBody : null;
+            if (body == null)
+                return;
+            double lat, lon, alt;
+            BodyFixed.ToLatLonAlt(release.PositionBf, body.Radius, out lat, out lon, out alt);
+            _effects.Add(new EffectInfo
+            {
+                Ut = release.Ut,
+                Kind = BdaCombatKinds.CountermeasureName(release.Kind),
+                Body = BodyCatalog.BodyName(body),
+                Lat = lat,
+                Lon = lon,
+                Alt = alt,
+                Count = release.Count,
+                Seed = _effects.Count,
+                Vx = release.VelocityBf.X,
+                Vy = release.VelocityBf.Y,
+                Vz = release.VelocityBf.Z,
+                SourceId = release.VesselId,
+            });
+        }
+
+        /// <summary>A released missile, bomb or rocket flies as an actor from its parent at its target.</summary>
+        private void StartActor(ActorSpawnSignal spawn)
+        {
+            Vessel vessel = _combat.FindLoadedVessel(spawn.ActorId);
+            VesselTrackState parent = FindById(spawn.ParentId);
+            ActorInfo info = new ActorInfo
+            {
+                Id = spawn.ActorId,
+                Name = spawn.Name,
+                Kind = spawn.Kind,
+                Side = parent != null ? parent.Info.Side : spawn.Side,
+                ParentId = spawn.ParentId,
+                TargetId = spawn.TargetId,
+                Weapon = spawn.Weapon,
+                Body = vessel != null ? BodyCatalog.BodyName(vessel.mainBody) : null,
+                StartUt = spawn.Ut,
+                EndUt = spawn.Ut,
+            };
+            _actors.Add(new ActorTrackState { Vessel = vessel, Info = info, LastSampleUt = double.NegativeInfinity });
+            KerbTacEvent evt = _events.Add(EventTypes.WeaponRelease, spawn.Ut, parent != null ? parent.Vessel : null)
+                .WithData("actorId", JsonValue.Str(spawn.ActorId));
+            if (spawn.ParentId != null)
+                evt.WithSource(spawn.ParentId);
+            if (spawn.Weapon != null)
+                evt.WithWeapon(spawn.Weapon);
+            evt.TargetId = spawn.TargetId;
+            _attribution.Record(spawn.ParentId, spawn.TargetId, spawn.Weapon, spawn.ActorId, spawn.Ut);
+        }
+
+        /// <summary>
+        /// An actor's end is a hit when it detonates at its target, a proximity detonation when it
+        /// detonates further out, and a miss otherwise.
+        /// </summary>
+        private void EndActor(ActorEndSignal end)
+        {
+            for (int i = 0; i < _actors.Count; i++)
+                if (_actors[i].Info.Id == end.ActorId)
+                {
+                    _actors[i].Info.EndUt = end.Ut;
+                    _actors[i].Vessel = null;
+                }
+            ImpactAttributionRecord impact = new ImpactAttributionRecord
+            {
+                Ut = end.Ut, SourceId = end.ParentId, TargetId = end.TargetId, Weapon = end.Weapon,
+                ActorId = end.ActorId, Body = end.Body, Lat = end.Lat, Lon = end.Lon, Alt = end.Alt,
+            };
+            string type = end.Reason != "exploded" ? EventTypes.Miss
+                : IsDirectHit(impact) ? EventTypes.Hit : EventTypes.ProximityDetonation;
+            KerbTacEvent evt = _events.Add(type, impact.Ut, (Vessel)null).WithData("actorId", JsonValue.Str(impact.ActorId));
+            evt.VesselId = impact.TargetId;
+            evt.TargetId = impact.TargetId;
+            if (impact.SourceId != null)
+                evt.WithSource(impact.SourceId);
+            if (impact.Weapon != null)
+                evt.WithWeapon(impact.Weapon);
+            if (impact.Body != null)
+                evt.WithPosition(impact.Body, impact.Lat, impact.Lon, impact.Alt);
+        }
+
+        private bool IsDirectHit(ImpactAttributionRecord impact)
+        {
+            VesselTrackState target = FindById(impact.TargetId);
+            if (target == null || target.Vessel.mainBody == null)
+                return false;
+            double radius = target.Vessel.mainBody.Radius;
+            double meters;
+            return BodyFixed.TryDistance(
+                BodyFixed.FromLatLonAlt(impact.Lat, impact.Lon, impact.Alt, radius),
+                BodyFixed.FromLatLonAlt(target.Vessel.latitude, target.Vessel.longitude, target.Vessel.altitude, radius),
+                out meters) && meters <= DirectHitMeters;
+        }
+
+        /// <summary>Closed radar locks become locks and target_lock events; the add-on's effects are kept as they come.</summary>
+        private void DrainLocksAndEffects()
+        {
+            IReadOnlyList<BdaLockSnapshot> locks = _bda.DrainClosedLocks();
+            for (int i = 0; i < locks.Count; i++)
+            {
+                BdaLockSnapshot closed = locks[i];
+                _locks.Add(new RadarLockInfo
+                {
+                    SourceId = closed.SourceId, TargetId = closed.TargetId, Sensor = closed.Sensor,
+                    Mode = closed.Mode, StartUt = closed.StartUt, EndUt = closed.EndUt,
+                });
+                VesselTrackState source = FindById(closed.SourceId);
+                KerbTacEvent evt = _events.Add(EventTypes.TargetLock, closed.StartUt, source != null ? source.Vessel : null)
+                    .WithSource(closed.SourceId)
+                    .WithData("duration", JsonValue.Num(closed.EndUt - closed.StartUt));
+                evt.TargetId = closed.TargetId;
+                if (closed.Mode != null)
+                    evt.WithData("mode", JsonValue.Str(closed.Mode));
+            }
+            IReadOnlyList<BdaEffectSnapshot> effects = _bda.DrainEffects();
+            for (int i = 0; i < effects.Count; i++)
+            {
+                BdaEffectSnapshot effect = effects[i];
+                _effects.Add(new EffectInfo
+                {
+                    Ut = effect.Ut, Kind = effect.Kind, Body = effect.Body, Lat = effect.Lat, Lon = effect.Lon,
+                    Alt = effect.Alt, Count = effect.Count, Seed = effect.Seed, Vx = effect.Vx, Vy = effect.Vy,
+                    Vz = effect.Vz, Spread = effect.Spread, Life = effect.Life, SourceId = effect.SourceId,
+                    TargetId = effect.TargetId,
+                });
+            }
         }
     }
 }
