@@ -535,6 +535,7 @@ namespace KerbTac.Recorder
                 track.Source = decision.Source;
                 StartSegment(track);
             }
+            track.Source = decision.Source;
             track.WasTracked = true;
             Sample(track, ut);
         }

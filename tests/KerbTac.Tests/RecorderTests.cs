@@ -73,8 +73,8 @@ namespace KerbTac.Tests
                 Assert.True(game.Logged("Recording started (auto) on Hopper"));
 
                 game.Craft.launchTime = Planetarium.GetUniversalTime() - 130.0;
-                game.Craft.srfSpeed = 0.0;
                 game.EnterFlight();
+                game.Seconds(1.5);
                 Assert.Equal(RecorderState.Idle, game.Session.State);
             }
         }
@@ -90,9 +90,9 @@ namespace KerbTac.Tests
                 Vessel debris = game.AddCraft("Junk", VesselType.Debris);
                 game.Click("Start");
                 game.Seconds(1.0);
-                UnityEngine.TimeWarp.CurrentRate = 100f;
+                TimeWarp.CurrentRate = 100f;
                 UnityEngine.EngineLoop.Frame();
-                UnityEngine.TimeWarp.CurrentRate = 1f;
+                TimeWarp.CurrentRate = 1f;
                 game.Seconds(1.0);
 
                 game.Craft.mainBody = mun;
@@ -131,7 +131,7 @@ namespace KerbTac.Tests
                 game.Click("Start");
                 for (int frame = 0; frame < 500; frame++)
                 {
-                    game.Move(Math.Max(0.0, 100.0 - frame * 0.2), frame < 500 ? -10.0 : 0.0);
+                    game.Move(100.0 - frame * 0.2, -10.0);
                     UnityEngine.EngineLoop.Frame();
                 }
                 game.Move(0.0, 0.0);

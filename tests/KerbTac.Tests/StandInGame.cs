@@ -151,8 +151,9 @@ namespace KerbTac.Tests
             foreach (JsonElement evt in Json(archive, "events.json").EnumerateArray())
             {
                 string type = evt.GetProperty("type").GetString();
-                JsonElement data = evt.GetProperty("data"), value;
-                if (data.ValueKind == JsonValueKind.Object && (data.TryGetProperty("reason", out value) || data.TryGetProperty("text", out value)))
+                JsonElement data, value;
+                if (evt.TryGetProperty("data", out data) && data.ValueKind == JsonValueKind.Object
+                    && (data.TryGetProperty("reason", out value) || data.TryGetProperty("text", out value)))
                     type += ":" + value.GetString();
                 types.Add(type);
             }

@@ -34,6 +34,8 @@ try {
   await moveTo(max);
   check((await page.textContent("#events")).includes(eventType), "event " + eventType + " shown at the end");
   const marker = () => page.$eval("#vessels li", (li) => li.dataset.pos);
+  // The track ends with its last sample, a moment before the session does.
+  await moveTo(max * 0.9);
   const end = await marker();
   await moveTo(max / 2);
   const mid = await marker();
