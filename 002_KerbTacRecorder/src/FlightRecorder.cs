@@ -332,14 +332,20 @@ namespace KerbTac.Recorder
                 return;
 
             // A step of game time with no tick in between is a gap the replay must not bridge,
-            // such as a warp step.
+            // such as a warp step; the steps of one warp join into one gap.
             if (_gapDetector.ShouldAddGap(_lastTickUt, ut))
-                _session.Gaps.Add(new SessionGap
-                {
-                    StartUt = _lastTickUt,
-                    EndUt = ut,
-                    Reason = TimeWarp.CurrentRate > 1.01f ? "time_warp" : "unknown",
-                });
+            {
+                SessionGap last = _session.Gaps.Count > 0 ? _session.Gaps[_session.Gaps.Count - 1] : null;
+                if (last != null && last.EndUt == _lastTickUt)
+                    last.EndUt = ut;
+                else
+                    _session.Gaps.Add(new SessionGap
+                    {
+                        StartUt = _lastTickUt,
+                        EndUt = ut,
+                        Reason = TimeWarp.CurrentRate > 1.01f ? "time_warp" : "unknown",
+                    });
+            }
             _lastTickUt = ut;
 
             if (active != null && active != _active)
