@@ -87,7 +87,6 @@ namespace KerbTac.Recorder
         private double _lastStageUt = double.NegativeInfinity;
         private int _lastStage = -1;
 
-        private Vessel _armed;
         private Vessel _active;
         private SessionInfo _session;
         private Dictionary<string, BodyDef> _bodies;
@@ -124,28 +123,29 @@ namespace KerbTac.Recorder
             get { return _captureCount > 0 ? _captureMilliseconds / _captureCount : 0.0; }
         }
 
+        /// <summary>A craft that is never recorded, such as debris, is never armed either.</summary>
         public void Arm(Vessel vessel)
         {
-            if (State != RecorderState.Idle || vessel == null)
+            if (State != RecorderState.Idle || vessel == null || !VesselTrackFilter.IsActiveAllowed(vessel.vesselType.ToString()))
                 return;
-            _armed = vessel;
             State = RecorderState.Armed;
         }
 
         public void Disarm()
         {
-            _armed = null;
             if (State == RecorderState.Armed)
                 State = RecorderState.Idle;
         }
 
         /// <summary>
-        /// True once the armed craft, still the active one, starts its takeoff roll or leaves the
-        /// ground.
+        /// True once the active craft starts its takeoff roll or leaves the ground. KerbTacAddon
+        /// weighs arming again at each switch of craft, so while armed the active craft is the
+        /// armed one.
         /// </summary>
         public bool ShouldAutoStart(Vessel active)
         {
-            return State == RecorderState.Armed && active != null && active == _armed
+            return State == RecorderState.Armed && active != null
+                && VesselTrackFilter.IsActiveAllowed(active.vesselType.ToString())
                 && (active.srfSpeed > TakeoffRollSpeed || active.situation == Vessel.Situations.FLYING);
         }
 
@@ -196,7 +196,6 @@ namespace KerbTac.Recorder
                 _bodies = BodyCatalog.Capture(vessel);
                 _lastTickUt = ut;
                 _active = vessel;
-                _armed = null;
                 _presentAtStart.Clear();
                 _lineageChecked.Clear();
                 _rejectedSeparations.Clear();
@@ -390,7 +389,6 @@ namespace KerbTac.Recorder
                 track = AddTrack(vessel, "active", TrackSampleMode.Full);
             else if (track.Retired)
                 Resume(track, TrackSampleMode.Full, "active");
-            track.Source = "active";
             UnloadedPositionSampler.ObserveBodyRotation(vessel.mainBody, ut, true);
             WatchActive(vessel, ut);
             Log.Info("Active vessel is now " + vessel.vesselName);
@@ -535,13 +533,13 @@ namespace KerbTac.Recorder
             {
                 Resume(track, decision.Mode, decision.Source);
             }
-            else if (decision.StartNewSegment)
+            else if (decision.StartNewSegment || decision.Source != track.Source)
             {
+                // A switch of the active craft changes a track's source, which its segment records.
                 track.Mode = decision.Mode;
                 track.Source = decision.Source;
                 StartSegment(track);
             }
-            track.Source = decision.Source;
             track.WasTracked = true;
             Sample(track, ut);
         }
@@ -1042,7 +1040,7 @@ namespace KerbTac.Recorder
             int priorStages = sameEvent ? _stageSeparations.Count - 1 : _stageSeparations.Count;
             string role = StageRoleAssigner.Assign(parts.Roles.IsFairing, parts.FuelTank && !parts.Roles.HasRocketEngine,
                 docked, parts.Command && !parts.Roles.HasRocketEngine, priorStages);
-            if (SeparationHierarchy.ShouldPromotePayload(null, role, parent.Info.Id, parent.Info.Id, massKg,
+            if (SeparationHierarchy.ShouldPromotePayload(parent.Info.Role, role, parent.Info.Id, parent.Info.Id, massKg,
                 parent.Vessel.GetTotalMass() * 1000.0))
                 role = "payload";
             if (role.StartsWith("stage.", StringComparison.Ordinal) && !sameEvent)

@@ -102,30 +102,46 @@ namespace KerbTac.Recorder
             using (FileStream file = new FileStream(OutputPath, FileMode.CreateNew))
             using (ZipWriter zip = new ZipWriter(file))
             {
-                zip.AddText("manifest.json", SessionSerializer.WriteManifest(Session, Vessels,
-                    Actors.Count > 0, Effects.Count > 0, Locks.Count > 0, true));
-                zip.AddText("bodies.json", SessionSerializer.WriteBodies(Bodies));
-                zip.AddText("events.json", SessionSerializer.WriteEvents(Events));
-                for (int i = 0; i < Vessels.Count; i++)
+                try
                 {
-                    VesselInfo vessel = Vessels[i];
-                    List<SegmentSpill> spills;
-                    if (!Spills.TryGetValue(vessel.Id, out spills)) spills = new List<SegmentSpill>();
-                    // Chunks are read back one at a time while the entry streams, so a long
-                    // recording never sits in memory whole.
-                    zip.AddStreamedEntry(SessionSerializer.TrackPath(vessel.Id), delegate(Stream stream)
-                    {
-                        using (StreamWriter text = new StreamWriter(stream, new UTF8Encoding(false), 65536, true))
-                            SessionSerializer.WriteVessel(text, vessel, ReadAll(spills));
-                    });
+                    WriteEntries(zip, summary);
                 }
-                if (Actors.Count > 0) zip.AddText("actors.json", SessionSerializer.WriteActors(Actors));
-                if (Effects.Count > 0) zip.AddText("effects.json", SessionSerializer.WriteEffects(Effects));
-                if (Locks.Count > 0) zip.AddText("locks.json", SessionSerializer.WriteLocks(Locks));
-                zip.AddText("summary.json", SessionSerializer.WriteSummary(summary));
-                zip.AddText("README.txt", SessionSerializer.WriteReadme(Session, Vessels, Events, summary));
-                zip.Finish();
+                catch
+                {
+                    // A half-written archive would be listed as a recording; the chunks stay in
+                    // the temporary folder for recovery instead.
+                    file.Dispose();
+                    File.Delete(OutputPath);
+                    throw;
+                }
             }
+        }
+
+        private void WriteEntries(ZipWriter zip, SummaryInfo summary)
+        {
+            zip.AddText("manifest.json", SessionSerializer.WriteManifest(Session, Vessels,
+                Actors.Count > 0, Effects.Count > 0, Locks.Count > 0, true));
+            zip.AddText("bodies.json", SessionSerializer.WriteBodies(Bodies));
+            zip.AddText("events.json", SessionSerializer.WriteEvents(Events));
+            for (int i = 0; i < Vessels.Count; i++)
+            {
+                VesselInfo vessel = Vessels[i];
+                List<SegmentSpill> spills;
+                if (!Spills.TryGetValue(vessel.Id, out spills)) spills = new List<SegmentSpill>();
+                // Chunks are read back one at a time while the entry streams, so a long
+                // recording never sits in memory whole.
+                zip.AddStreamedEntry(SessionSerializer.TrackPath(vessel.Id), delegate(Stream stream)
+                {
+                    using (StreamWriter text = new StreamWriter(stream, new UTF8Encoding(false), 65536, true))
+                        SessionSerializer.WriteVessel(text, vessel, ReadAll(spills));
+                });
+            }
+            if (Actors.Count > 0) zip.AddText("actors.json", SessionSerializer.WriteActors(Actors));
+            if (Effects.Count > 0) zip.AddText("effects.json", SessionSerializer.WriteEffects(Effects));
+            if (Locks.Count > 0) zip.AddText("locks.json", SessionSerializer.WriteLocks(Locks));
+            zip.AddText("summary.json", SessionSerializer.WriteSummary(summary));
+            zip.AddText("README.txt", SessionSerializer.WriteReadme(Session, Vessels, Events, summary));
+            zip.Finish();
         }
 
         private static IEnumerable<string> ReadAll(List<SegmentSpill> spills)

@@ -42,7 +42,7 @@ namespace KerbTac.Tests
                 Assert.Equal("Hopper", vessel.GetProperty("name").GetString());
                 double[] times = StandInGame.ChunkTimes(archive, game.Craft).SelectMany(c => c).ToArray();
                 Assert.Equal(game.Session.SampleCount, times.Length);
-                Assert.InRange(times.Length, 235, 242);
+                Assert.InRange(times.Length, 239, 241);
                 Assert.Equal(new[]
                 {
                     "flight_start:auto", "takeoff", "gear_up", "stage", "engine_shutdown", "engine_ignition",
@@ -67,12 +67,15 @@ namespace KerbTac.Tests
                 game.Craft.srfSpeed = 0.5;
                 game.Seconds(3.0);
                 Assert.Equal(RecorderState.Armed, game.Session.State);
-                game.Craft.srfSpeed = 2.0;
+                // A switch to another craft on the pad keeps the recorder armed for that one.
+                Vessel lander = game.AddCraft("Lander", VesselType.Lander);
+                FlightGlobals.SetActiveVessel(lander);
+                lander.srfSpeed = 2.0;
                 game.Seconds(0.1);
                 Assert.Equal(RecorderState.Recording, game.Session.State);
-                Assert.True(game.Logged("Recording started (auto) on Hopper"));
+                Assert.True(game.Logged("Recording started (auto) on Lander"));
 
-                game.Craft.launchTime = Planetarium.GetUniversalTime() - 130.0;
+                lander.launchTime = Planetarium.GetUniversalTime() - 130.0;
                 game.EnterFlight();
                 game.Seconds(1.5);
                 Assert.Equal(RecorderState.Idle, game.Session.State);
@@ -166,6 +169,7 @@ namespace KerbTac.Tests
                 Assert.Contains("Recording spill changed after capture", game.Session.LastError);
                 Assert.Contains("Recoverable chunks (if written): " + Path.GetDirectoryName(spill), game.Session.LastError);
                 Assert.True(File.Exists(spill));
+                Assert.Empty(Directory.GetFiles(game.Recordings, "*.kerbtac"));
                 Assert.Contains("Error: Failed to write archive", game.Window);
                 game.Click("Clear error");
                 Assert.Equal(RecorderState.Idle, game.Session.State);
@@ -212,8 +216,9 @@ namespace KerbTac.Tests
         {
             using (StandInGame game = new StandInGame(type: VesselType.Debris))
             {
-                game.Click("Start");
                 Assert.Equal(RecorderState.Idle, game.Session.State);
+                game.Click("Start");
+                Assert.NotEqual(RecorderState.Recording, game.Session.State);
                 Assert.True(game.Logged("Not recording Hopper: a Debris is not recorded"));
 
                 Vessel ship = game.AddCraft("Lander", VesselType.Lander);

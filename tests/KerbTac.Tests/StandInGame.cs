@@ -36,12 +36,10 @@ namespace KerbTac.Tests
                 UnityEngine.Debug.Lines.Clear();
             FlightGlobals.Vessels.Clear();
             FlightGlobals.Bodies.Clear();
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
             File.Delete(SettingsPath);
             if (settings != null)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
                 File.WriteAllText(SettingsPath, settings);
-            }
             HighLogic.SaveFolder = "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
             Recordings = Path.Combine(ModDirectory, "Recordings", HighLogic.SaveFolder);
             FlightGlobals.Bodies.Add(Kerbin);

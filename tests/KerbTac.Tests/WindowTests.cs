@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Threading;
-using System.Threading.Tasks;
 using KerbTac.Recorder;
 using KSP.UI.Screens;
 using UnityEngine;
@@ -67,7 +66,7 @@ namespace KerbTac.Tests
                 RecordingSession session = game.Session;
                 Assert.Contains("Status: Recording [Close]\nVessel: Hopper\nTime: 00:00:05   Samples: " + session.SampleCount
                     + "   Events: 1\nMax gap: 0.10 s   Capture: " + session.AverageSampleMilliseconds.ToString("F3")
-                    + " ms\nBDA: not checked\n[Start] (disabled) [Stop] [Save Now]", game.Window);
+                    + " ms\nBDA: absent\n[Start] (disabled) [Stop] [Save Now]", game.Window);
                 game.Click("Stop");
                 game.WaitForSave();
                 string first = session.LastFilePath;
@@ -118,12 +117,13 @@ namespace KerbTac.Tests
                 Assert.Contains("[Self-test archive] (disabled)", game.Window);
                 Assert.Contains("Buffer: [30 s] (disabled) [60 s] (disabled) [120 s] (disabled)\nMode: [[Auto]] (disabled)", game.Window);
 
-                Task feed = Task.Run(delegate
+                Thread feed = new Thread(delegate()
                 {
                     using (FileStream pipe = new FileStream(spill, FileMode.Open, FileAccess.Write))
                         pipe.Write(bytes, 0, bytes.Length);
-                });
-                Assert.True(feed.Wait(10000));
+                }) { IsBackground = true };
+                feed.Start();
+                Assert.True(feed.Join(10000));
                 game.WaitForSave();
                 Assert.Equal(RecorderState.Idle, game.Session.State);
                 Assert.Contains("[Start] [Stop] (disabled) [Save Now] (disabled)", game.Window);
@@ -140,12 +140,12 @@ namespace KerbTac.Tests
             using (StandInGame game = new StandInGame())
             {
                 GUI.SetSlider(2.4f);
-                foreach (string control in new[] { "20 Hz", "30 s", "Space", "Auto start on takeoff roll", "Auto stop after landing",
+                foreach (string control in new[] { "5 Hz", "30 s", "Space", "Auto start on takeoff roll", "Auto stop after landing",
                     "Record countermeasures (chaff/flare)", "Record gunfire bursts", "Debug logging" })
                     game.Click(control);
 
                 KerbTacSettings saved = KerbTacSettings.Load(StandInGame.ModDirectory);
-                Assert.Equal(new object[] { 20, 30, "space", 500, false, true, false, false, true }, new object[]
+                Assert.Equal(new object[] { 5, 30, "space", 500, false, true, false, false, true }, new object[]
                 {
                     saved.SampleRateHz, saved.RingBufferSeconds, saved.RecordingMode, saved.UnloadedRangeKm, saved.AutoStart,
                     saved.AutoStopOnLanding, saved.RecordCombatDetail, saved.RecordGunfire, saved.DebugLogging,
@@ -153,7 +153,7 @@ namespace KerbTac.Tests
 
                 game.EnterFlight();
                 Assert.Equal(RecorderState.Idle, game.Session.State);
-                Assert.Contains("Rate: [5 Hz] [10 Hz] [[20] Hz]\nBuffer: [[30] s] [60 s] [120 s]\nMode: [Auto] [Combat] [[Space]]\n"
+                Assert.Contains("Rate: [[5] Hz] [10 Hz] [20 Hz]\nBuffer: [[30] s] [60 s] [120 s]\nMode: [Auto] [Combat] [[Space]]\n"
                     + "Recording Range: 500 km\n<slider 2>\n[ ] Auto start on takeoff roll\n[x] Auto stop after landing\n"
                     + "[ ] Record countermeasures (chaff/flare)\n[ ] Record gunfire bursts\n[x] Debug logging", game.Window);
                 game.Click("Start");
@@ -163,8 +163,8 @@ namespace KerbTac.Tests
 
                 string archive = game.Session.LastFilePath;
                 double[][] chunks = StandInGame.ChunkTimes(archive, game.Craft).ToArray();
-                Assert.Equal(600, chunks[0].Length);
-                Assert.Equal(0.05, chunks[0][1] - chunks[0][0], 6);
+                Assert.Equal(new[] { 150, 6 }, chunks.Select(c => c.Length));
+                Assert.Equal(0.2, chunks[0][1] - chunks[0][0], 6);
                 Assert.Equal("space", StandInGame.Json(archive, "manifest.json").GetProperty("session").GetProperty("recordingMode").GetString());
             }
         }
@@ -266,6 +266,7 @@ namespace KerbTac.Tests
             string dir = StandInGame.ModDirectory, path = StandInGame.SettingsPath;
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.Delete(path);
                 KerbTacSettings missing = KerbTacSettings.Load(dir);
                 Assert.Equal(new object[] { 10, 120, 0, true, false, "auto", KeyCode.None }, new object[]
@@ -275,7 +276,6 @@ namespace KerbTac.Tests
                 });
                 Assert.False(File.Exists(path));
 
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, "sampleRateHz = 200\nringBufferSeconds = 1\nunloadedRangeKm = 300\nautoStart = TRUE\n"
                     + "autoStopOnLanding = 1\nrecordGunfire = yes\nrecordingMode = COMBAT\nhotkeyToggle = f9\nhotkeySave = NoSuchKey\n");
                 KerbTacSettings read = KerbTacSettings.Load(dir);
