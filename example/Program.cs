@@ -33,7 +33,7 @@ internal static class Program
         Console.WriteLine(GUI.FrameText);
 
         GUI.Click("Stop");
-        for (int i = 0; i < 500 && GUI.FrameText.IndexOf("Saved: ", StringComparison.Ordinal) < 0; i++)
+        for (int i = 0; i < 2500 && GUI.FrameText.IndexOf("Saved: ", StringComparison.Ordinal) < 0; i++)
         {
             EngineLoop.Frame();
             System.Threading.Thread.Sleep(2);

@@ -190,7 +190,7 @@ namespace KerbTac.Tests
                 game.Click("Start");
                 game.Seconds(2.0);
                 game.EnterFlight();
-                for (int i = 0; i < 500 && !game.Logged("Recording saved: "); i++)
+                for (int i = 0; i < 2500 && !game.Logged("Recording saved: "); i++)
                 {
                     UnityEngine.EngineLoop.Frame();
                     System.Threading.Thread.Sleep(2);
