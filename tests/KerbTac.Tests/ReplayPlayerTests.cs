@@ -15,7 +15,7 @@ namespace KerbTac.Tests
         /// tests/player/player.test.mjs, which checks the title, vessel, events and slider.
         /// </summary>
         [Fact]
-        public void PlayerShowsArchiveWrittenByTheCore()
+        public async System.Threading.Tasks.Task PlayerShowsArchiveWrittenByTheCore()
         {
             var session = new SessionInfo
             {
@@ -71,7 +71,7 @@ namespace KerbTac.Tests
                     var stderr = node.StandardError.ReadToEndAsync();
                     string output = node.StandardOutput.ReadToEnd();
                     node.WaitForExit();
-                    Assert.True(node.ExitCode == 0, output + stderr.Result);
+                    Assert.True(node.ExitCode == 0, output + await stderr);
                 }
             }
             finally
