@@ -550,8 +550,12 @@ namespace KerbTac.Recorder
             if (track.Mode == TrackSampleMode.Full)
             {
                 // The interval is a float, so a tick landing on it can read a hair short.
-                if (track.SampleCount > 0 && ut - track.LastSampleUt < _sampleInterval - 1e-6)
+                if (track.SampleCount > 0 && ut < track.NextSampleUt - 1e-6)
                     return;
+                // A craft that fell behind by more than an interval starts counting again from now.
+                track.NextSampleUt += _sampleInterval;
+                if (track.NextSampleUt <= ut)
+                    track.NextSampleUt = ut + _sampleInterval;
                 _captureClock.Reset();
                 _captureClock.Start();
                 VesselSample sample = VesselSampler.Capture(vessel, ut);

@@ -16,6 +16,11 @@ namespace KerbTac.Recorder
         public bool IncludeResources;
         public double LastSampleUt;
         /// <summary>
+        /// When the next full sample falls due. It moves on by whole intervals, so a rate that is
+        /// no multiple of the physics step still holds on average.
+        /// </summary>
+        public double NextSampleUt;
+        /// <summary>
         /// Negative infinity lies below every real UT, so no sample counts as written yet.
         /// </summary>
         public double LastWrittenSampleUt = double.NegativeInfinity;
