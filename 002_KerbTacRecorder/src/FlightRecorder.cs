@@ -624,13 +624,20 @@ namespace KerbTac.Recorder
 
         private static bool IsJump(VesselSample previous, VesselSample next, CelestialBody body)
         {
-            if (body == null)
-                return false;
-            Vec3d a = BodyFixed.FromLatLonAlt(previous.Latitude, previous.Longitude, previous.Altitude, body.Radius);
-            Vec3d b = BodyFixed.FromLatLonAlt(next.Latitude, next.Longitude, next.Altitude, body.Radius);
+            return body != null && Meters(previous.Latitude, previous.Longitude, previous.Altitude,
+                next.Latitude, next.Longitude, next.Altitude, body.Radius) > (next.T - previous.T) * JumpMetersPerSecond + 1000.0;
+        }
+
+        /// <summary>
+        /// Straight-line distance between two points on one body; NaN when either is unknown, which
+        /// every comparison treats as no distance at all.
+        /// </summary>
+        private static double Meters(double lat1, double lon1, double alt1, double lat2, double lon2, double alt2, double radius)
+        {
             double meters;
-            return BodyFixed.TryDistance(a, b, out meters)
-                && meters > (next.T - previous.T) * JumpMetersPerSecond + 1000.0;
+            BodyFixed.TryDistance(BodyFixed.FromLatLonAlt(lat1, lon1, alt1, radius),
+                BodyFixed.FromLatLonAlt(lat2, lon2, alt2, radius), out meters);
+            return meters;
         }
 
         /// <summary>
@@ -669,27 +676,24 @@ namespace KerbTac.Recorder
             CelestialBody body = track.Vessel.mainBody;
             if (body == null || _active == null)
                 return true;
-            Vec3d live = BodyFixed.FromLatLonAlt(_active.latitude, _active.longitude, _active.altitude, body.Radius);
             List<double> distances = new List<double>(track.Buffer.Count);
             List<bool> evictable = new List<bool>(track.Buffer.Count);
             for (int i = 0; i < track.Buffer.Count; i++)
             {
-                VesselSample held = track.Buffer[i];
-                distances.Add(DistanceFrom(live, held, body.Radius));
+                distances.Add(FromActive(track.Buffer[i], body.Radius));
                 evictable.Add(i > 0 && i < track.Buffer.Count - 1);
             }
-            int index = TrackCapPolicy.FindFarthestEvictable(distances, evictable, DistanceFrom(live, sample, body.Radius));
+            int index = TrackCapPolicy.FindFarthestEvictable(distances, evictable, FromActive(sample, body.Radius));
             if (index < 0)
                 return false;
             track.Buffer.RemoveAt(index);
             return true;
         }
 
-        private static double DistanceFrom(Vec3d live, VesselSample sample, double radius)
+        private double FromActive(VesselSample sample, double radius)
         {
-            double meters;
-            BodyFixed.TryDistance(live, BodyFixed.FromLatLonAlt(sample.Latitude, sample.Longitude, sample.Altitude, radius), out meters);
-            return meters;
+            return Meters(_active.latitude, _active.longitude, _active.altitude,
+                sample.Latitude, sample.Longitude, sample.Altitude, radius);
         }
 
         /// <summary>Flight phases, gear and engines of the active craft, checked at each of its samples.</summary>
@@ -1319,12 +1323,9 @@ namespace KerbTac.Recorder
             VesselTrackState target = FindById(impact.TargetId);
             if (target == null || target.Vessel.mainBody == null)
                 return false;
-            double radius = target.Vessel.mainBody.Radius;
-            double meters;
-            return BodyFixed.TryDistance(
-                BodyFixed.FromLatLonAlt(impact.Lat, impact.Lon, impact.Alt, radius),
-                BodyFixed.FromLatLonAlt(target.Vessel.latitude, target.Vessel.longitude, target.Vessel.altitude, radius),
-                out meters) && meters <= DirectHitMeters;
+            Vessel vessel = target.Vessel;
+            return Meters(impact.Lat, impact.Lon, impact.Alt, vessel.latitude, vessel.longitude, vessel.altitude,
+                vessel.mainBody.Radius) <= DirectHitMeters;
         }
 
         /// <summary>Closed radar locks become locks and target_lock events; the add-on's effects are kept as they come.</summary>
