@@ -496,14 +496,14 @@ namespace KerbTac.Recorder
             if (track == null && !_presentAtStart.Contains(vessel.id) && _lineageChecked.Add(vessel.id))
                 track = Separate(vessel, ut);
             if (track == null && (_rejectedSeparations.Contains(vessel.id)
-                || VesselTrackFilter.IsIgnoredType(vessel.vesselType.ToString())
-                || ScanParts(vessel).IsTransientActor))
+                || VesselTrackFilter.IsIgnoredType(vessel.vesselType.ToString())))
                 return;
             double distance = UnloadedPositionSampler.DistanceMeters(_active, vessel, ut);
             if (track == null)
             {
+                // The parts are read only for a craft the policy would take, not each tick for all.
                 TrackDecision first = Decide(vessel, false, distance, false, TrackSampleMode.None);
-                if (first.Mode == TrackSampleMode.None)
+                if (first.Mode == TrackSampleMode.None || ScanParts(vessel).IsTransientActor)
                     return;
                 track = AddTrack(vessel, first.Source, first.Mode);
             }
