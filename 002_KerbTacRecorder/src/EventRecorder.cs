@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using KerbTac.Core;
 
 namespace KerbTac.Recorder
@@ -143,8 +144,10 @@ namespace KerbTac.Recorder
             }
 
             // The merge below needs time order so each vessel's engine bursts sit next to each
-            // other. List.Sort is unstable, so events with equal Ut may swap.
-            _events.Sort((a, b) => a.Ut.CompareTo(b.Ut));
+            // other. OrderBy keeps events of one Ut in the order they came.
+            List<KerbTacEvent> ordered = _events.OrderBy(e => e.Ut).ToList();
+            _events.Clear();
+            _events.AddRange(ordered);
 
             List<KerbTacEvent> merged = new List<KerbTacEvent>(_events.Count);
             List<KerbTacEvent> group = new List<KerbTacEvent>();
@@ -264,13 +267,12 @@ namespace KerbTac.Recorder
         }
 
         /// <summary>
-        /// Returns a sorted copy and leaves the internal list order untouched.
+        /// Returns a copy sorted by Ut, events of one Ut in the order they came, and leaves the
+        /// internal list order untouched.
         /// </summary>
         public List<KerbTacEvent> Sorted()
         {
-            List<KerbTacEvent> copy = new List<KerbTacEvent>(_events);
-            copy.Sort(delegate(KerbTacEvent a, KerbTacEvent b) { return a.Ut.CompareTo(b.Ut); });
-            return copy;
+            return _events.OrderBy(e => e.Ut).ToList();
         }
     }
 }

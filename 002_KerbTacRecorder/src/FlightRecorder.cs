@@ -371,7 +371,8 @@ namespace KerbTac.Recorder
 
         /// <summary>
         /// The new active craft is tracked from now on; the previous one goes on as any other craft,
-        /// sampled more often for a while through LastActiveUt.
+        /// sampled more often for a while through LastActiveUt. A craft that appeared during the
+        /// recording gets the same one-time separation check here as in Consider.
         /// </summary>
         public void SetActiveVessel(Vessel vessel, double ut)
         {
@@ -385,6 +386,8 @@ namespace KerbTac.Recorder
                 previous.LastActiveUt = ut;
             _active = vessel;
             VesselTrackState track = Find(vessel);
+            if (track == null && !_presentAtStart.Contains(vessel.id) && _lineageChecked.Add(vessel.id))
+                track = Separate(vessel, ut);
             if (track == null)
                 track = AddTrack(vessel, "active", TrackSampleMode.Full);
             else if (track.Retired)
@@ -549,8 +552,10 @@ namespace KerbTac.Recorder
             Vessel vessel = track.Vessel;
             if (track.Mode == TrackSampleMode.Full)
             {
-                // The interval is a float, so a tick landing on it can read a hair short.
-                if (track.SampleCount > 0 && ut < track.NextSampleUt - 1e-6)
+                // The interval and the physics step are floats, so the tick that lands on a due
+                // sample can read short of it by a drift that grows with the flight; half a step
+                // tells that tick from the one before.
+                if (track.SampleCount > 0 && ut < track.NextSampleUt - Time.fixedDeltaTime * 0.5)
                     return;
                 // A craft that fell behind by more than an interval starts counting again from now.
                 track.NextSampleUt += _sampleInterval;
@@ -775,11 +780,14 @@ namespace KerbTac.Recorder
 
         /// <summary>
         /// Closes the open segment's chunk and opens the next logical segment, on the craft's
-        /// present body, in the track's present mode.
+        /// present body, in the track's present mode. Its position batches start afresh, with no
+        /// sample or body rotation from before.
         /// </summary>
         private void StartSegment(VesselTrackState track)
         {
             Spill(track);
+            track.LastPositionSample = null;
+            track.LastPositionRotation = null;
             track.Tail = new TrackSegment
             {
                 LogicalIndex = track.Tail == null ? 0 : track.Tail.LogicalIndex + 1,
@@ -956,6 +964,7 @@ namespace KerbTac.Recorder
             public bool Command;
             public bool FuelTank;
             public bool Docking;
+            public double DryMassKg;
 
             /// <summary>A missile without fire control of its own lives only until it hits.</summary>
             public bool IsTransientActor { get { return ActorClassifier.IsTransientActor(Missile, FireControl || PilotAi); } }
@@ -972,6 +981,7 @@ namespace KerbTac.Recorder
                 Part part = vessel.parts[p];
                 if (part == null)
                     continue;
+                parts.DryMassKg += part.mass * 1000.0;
                 if (part.Resources != null)
                     foreach (PartResource resource in part.Resources)
                         parts.FuelTank |= resource != null && (resource.resourceName == "LiquidFuel"
@@ -1033,7 +1043,7 @@ namespace KerbTac.Recorder
 
             double massKg = vessel.GetTotalMass() * 1000.0;
             int partCount = vessel.parts != null ? vessel.parts.Count : 0;
-            if (!LargePartPolicy.IsSeparatedPartLarge(massKg, partCount, parts.FuelTank, parts.Roles.HasRocketEngine,
+            if (!LargePartPolicy.IsSeparatedPartLarge(parts.DryMassKg, partCount, parts.FuelTank, parts.Roles.HasRocketEngine,
                 parts.Roles.IsFairing, parts.Command))
             {
                 _rejectedSeparations.Add(vessel.id);
@@ -1183,8 +1193,8 @@ namespace KerbTac.Recorder
         }
 
         /// <summary>
-        /// Gunfire and countermeasures count as an engagement of the firing craft's locked target,
-        /// so later damage to that target is credited to it.
+        /// Gunfire counts as an engagement of the firing craft's locked target, so later damage to
+        /// that target is credited to it; countermeasures are no attack.
         /// </summary>
         private string RecordAttack(string vesselId, string weapon, double ut)
         {
@@ -1204,7 +1214,7 @@ namespace KerbTac.Recorder
                 VesselTrackState shooter = FindById(burst.VesselId);
                 if (!_settings.RecordGunfire || shooter == null)
                     continue;
-                KerbTacEvent evt = _events.Add(EventTypes.Gunfire, burst.StartUt, shooter.Vessel)
+                KerbTacEvent evt = At(_events.Add(EventTypes.Gunfire, burst.StartUt, shooter.Vessel), shooter.Vessel, burst.PositionBf)
                     .WithSource(burst.VesselId)
                     .WithData("rounds", JsonValue.Num(burst.Rounds))
                     .WithData("duration", JsonValue.Num(burst.EndUt - burst.StartUt));
@@ -1220,18 +1230,31 @@ namespace KerbTac.Recorder
             {
                 CountermeasureReleaseSignal burst = bursts[i];
                 string name = BdaCombatKinds.CountermeasureName(burst.Kind);
-                RecordAttack(burst.VesselId, name, burst.EndUt);
                 VesselTrackState dropper = FindById(burst.VesselId);
                 if (!_settings.RecordCombatDetail || dropper == null)
                     continue;
                 string type = burst.Kind == BdaCountermeasureKind.Chaff ? EventTypes.Chaff
                     : burst.Kind == BdaCountermeasureKind.Flare ? EventTypes.Flare : EventTypes.Countermeasure;
-                _events.Add(type, burst.Ut, dropper.Vessel)
+                At(_events.Add(type, burst.Ut, dropper.Vessel), dropper.Vessel, burst.PositionBf)
                     .WithSource(burst.VesselId)
                     .WithWeapon(name)
                     .WithData("count", JsonValue.Num(burst.Count))
                     .WithData("duration", JsonValue.Num(burst.EndUt - burst.Ut));
             }
+        }
+
+        /// <summary>
+        /// A burst is written after it ends, so the event takes the position the signal carries
+        /// from the burst rather than where the craft is now.
+        /// </summary>
+        private static KerbTacEvent At(KerbTacEvent evt, Vessel vessel, Vec3d positionBf)
+        {
+            CelestialBody body = vessel.mainBody;
+            if (body == null)
+                return evt;
+            double lat, lon, alt;
+            BodyFixed.ToLatLonAlt(positionBf, body.Radius, out lat, out lon, out alt);
+            return evt.WithPosition(BodyCatalog.BodyName(body), lat, lon, alt);
         }
 
         private void AddReleaseEffect(CountermeasureReleaseSignal release)

@@ -126,12 +126,18 @@ namespace KerbTac.Recorder
 
         /// <summary>
         /// Any exception is logged and swallowed here, so a failed frame does not escape to the
-        /// caller. While the window is hidden, no window call is made.
+        /// caller. While the window is hidden, no window call is made; the red dot shows a
+        /// running recording either way, unless the settings turn it off.
         /// </summary>
         public void Draw(KerbTacAddon addon)
         {
             try
             {
+                if (addon.Settings.ShowRecIndicator && addon.Session.State == RecorderState.Recording)
+                {
+                    EnsureTextures();
+                    GUI.DrawTexture(new Rect(8f, 8f, 16f, 16f), _dot);
+                }
                 if (!_visible)
                     return;
                 _windowRect = GUILayout.Window(WindowId, _windowRect, delegate

@@ -249,6 +249,10 @@ public class ModuleProceduralFairing : PartModule
 {
 }
 
+public class ModuleDockingNode : PartModule
+{
+}
+
 /// <summary>The pilot's inputs: throttle 0..1, axes -1..1.</summary>
 public class FlightCtrlState
 {

@@ -62,6 +62,14 @@ namespace UnityEngine
         public static string FrameText { get; private set; } = "";
 
         /// <summary>
+        /// A texture drawn on screen shows as a line with its size.
+        /// </summary>
+        public static void DrawTexture(Rect position, Texture image)
+        {
+            Emit("(image " + image.width + "x" + image.height + ")");
+        }
+
+        /// <summary>
         /// There is no pointer in the stand-in, so a window never gets dragged.
         /// </summary>
         public static void DragWindow(Rect position)
