@@ -130,9 +130,10 @@ namespace KerbTac.Tests
         }
 
         /// <summary>
-        /// Damage and the kill go to the last craft that engaged the target, with its weapon; a
-        /// craft damaged and destroyed with no attacker gets hits without a source and no kill,
-        /// and its change of team is an event.
+        /// Damage and the kill go to the last craft that engaged the target, with its weapon, and
+        /// not to a climbing craft that drops a flare after; gunfire and the flare are placed where
+        /// they happened. A craft damaged and destroyed with no attacker gets hits without a source
+        /// and no kill, and its change of team is an event.
         /// </summary>
         [Fact]
         public void AttacksAreCreditedToTheLastAttackerAndTeamChangesNoted()
@@ -145,13 +146,17 @@ namespace KerbTac.Tests
                     Prepare(game);
                     Vessel b = Fighter(game, "Bandit", "B", 1400.0);
                     Vessel d = Fighter(game, "Drone", "B", 2000.0);
-                    Vessel a = Fighter(game, "Falcon", "A", 1000.0, new ModuleWeapon { weaponType = "ballistic", roundsPerMinute = 3000f });
+                    CMDropper flares = new CMDropper { countermeasureType = "flare", cmCount = 10, ejectVelocity = 30f };
+                    Vessel a = Fighter(game, "Falcon", "A", 1000.0, new ModuleWeapon { weaponType = "ballistic", roundsPerMinute = 3000f }, flares);
                     Vessel c = Fighter(game, "Kestrel", "A", 1200.0, new ModuleWeapon { weaponType = "laser", roundsPerMinute = 3000f });
                     Module<MissileFire>(a).guardTarget = b;
                     Module<MissileFire>(c).guardTarget = b;
                     Begin(game, a);
                     Frames(250, i =>
                     {
+                        a.altitude = 1000.0 + i;
+                        if (i == 95)
+                            flares.cmCount--;
                         if (i >= 25 && i < 40)
                             Fire(Module<ModuleWeapon>(a));
                         if (i >= 75 && i < 90)
@@ -176,6 +181,8 @@ namespace KerbTac.Tests
                     Assert.Equal(new[] { bId, dId }, hits.Select(h => h.GetProperty("vessel").GetString()).OrderBy(id => id == dId));
                     JsonElement bHit = hits.Single(h => h.GetProperty("vessel").GetString() == bId);
                     Assert.Equal(cId + " laser", Text(bHit, "source", "weapon"));
+                    Assert.InRange(Assert.Single(Of(archive, "gunfire").Where(g => Text(g, "source") == a.id.ToString())).GetProperty("alt").GetDouble(), 1025.0, 1027.0);
+                    Assert.Equal(1095.0, Assert.Single(Of(archive, "flare")).GetProperty("alt").GetDouble(), 6);
                     Assert.False(hits.Single(h => h.GetProperty("vessel").GetString() == dId).TryGetProperty("source", out _));
                     JsonElement kill = Assert.Single(Of(archive, "kill"));
                     Assert.Equal(bId + " " + cId + " laser", Text(kill, "vessel", "source", "weapon"));

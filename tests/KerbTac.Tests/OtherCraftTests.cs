@@ -211,6 +211,41 @@ namespace KerbTac.Tests
             }
         }
 
+        /// <summary>
+        /// Under time warp the active craft passes from Kerbin's sphere of influence to the Mun's:
+        /// its positions there lie where its new orbit puts it, in one segment.
+        /// </summary>
+        [Fact]
+        public void PositionsAfterAnSoiChangeUnderWarpFollowTheNewOrbit()
+        {
+            using (StandInGame game = new StandInGame())
+            {
+                CelestialBody mun = new CelestialBody { bodyName = "Mun", name = "Mun", Radius = 200000.0, gravParameter = 6.5138e10, rotationPeriod = 138984.4 };
+                FlightGlobals.Bodies.Add(mun);
+                CraftArchive.PutInOrbit(game, game.Craft, 0.0);
+                game.Craft.loaded = game.Craft.packed = true;
+                string archive = CraftArchive.Record(game, 2.0, frame =>
+                {
+                    TimeWarp.CurrentRate = frame < 2 ? 1f : 50f;
+                    if (frame != 50)
+                        return;
+                    game.Craft.mainBody = mun;
+                    game.Craft.orbit = new Orbit(0.0, 0.0, 250000.0, 0.0, 0.0, 0.0, Planetarium.GetUniversalTime(), mun);
+                    GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(game.Craft, game.Kerbin, mun));
+                });
+
+                JsonElement onMun = CraftArchive.Segments(archive, game.Craft).Single(s => s.GetProperty("body").GetString() + s.GetProperty("kind").GetString() == "Munflight");
+                JsonElement samples = onMun.GetProperty("samples");
+                Vessel expected = new Vessel { mainBody = mun, orbit = game.Craft.orbit };
+                Assert.InRange(samples.GetProperty("t").GetArrayLength(), 90, 110);
+                for (int i = 0; i < samples.GetProperty("t").GetArrayLength(); i++)
+                {
+                    expected.UpdatePosition(samples.GetProperty("t")[i].GetDouble());
+                    Assert.Equal(expected.longitude, samples.GetProperty("lon")[i].GetDouble(), 2);
+                }
+            }
+        }
+
         /// <summary>A loaded craft 1 km away, unloaded ones landed 300 km and 900 km away, and one in orbit overhead.</summary>
         private static Vessel[] Neighbourhood(StandInGame game)
         {

@@ -242,8 +242,8 @@ namespace KerbTac.Tests
         }
 
         /// <summary>
-        /// Samples come at the configured rate, and a full ring buffer goes to disk as the next chunk
-        /// of the same segment.
+        /// Samples come at the configured rate, one interval apart for the whole flight, and a full
+        /// ring buffer goes to disk as the next chunk of the same segment.
         /// </summary>
         [Fact]
         public void SamplesAtTheRateAndSpillsFullBuffersAsChunks()
@@ -251,19 +251,19 @@ namespace KerbTac.Tests
             using (StandInGame game = new StandInGame("sampleRateHz = 5\nringBufferSeconds = 10\n"))
             {
                 game.Click("Start");
-                game.Seconds(25.0);
+                game.Seconds(75.0);
                 Assert.Equal(0.2, game.Session.MaxSampleGap, 6);
                 game.Click("Stop");
                 game.WaitForSave();
 
                 string archive = game.Session.LastFilePath;
                 List<double[]> chunks = StandInGame.ChunkTimes(archive, game.Craft);
-                Assert.Equal(new[] { 50, 50, 26 }, chunks.Select(c => c.Length));
+                Assert.Equal(Enumerable.Repeat(50, 7).Append(26), chunks.Select(c => c.Length));
                 double[] times = chunks.SelectMany(c => c).ToArray();
                 for (int i = 1; i < times.Length; i++)
                     Assert.Equal(0.2, times[i] - times[i - 1], 6);
                 JsonElement segments = StandInGame.Json(archive, "vessels/" + game.Craft.id + ".json").GetProperty("segments");
-                Assert.Equal(new[] { "0/0/0", "1/0/1", "2/0/2" }, segments.EnumerateArray().Select(s =>
+                Assert.Equal(Enumerable.Range(0, 8).Select(i => i + "/0/" + i), segments.EnumerateArray().Select(s =>
                     s.GetProperty("index").GetInt32() + "/" + s.GetProperty("logicalIndex").GetInt32() + "/" + s.GetProperty("chunkIndex").GetInt32()));
             }
         }

@@ -9,7 +9,8 @@ namespace KerbTac.Tests
         /// <summary>
         /// A climbing craft drops its booster (with a lone decoupler), its fairing and its upper
         /// stage, 4 s apart: each piece is listed with its role, parent, stage and separation time
-        /// and has its own track; the 50 kg decoupler is left out.
+        /// and has its own track; the decoupler with a full drop tank, 4 t wet but 150 kg dry, is
+        /// left out.
         /// </summary>
         [Fact]
         public void DroppedPiecesAreRecordedWithTheirLineage()
@@ -17,10 +18,10 @@ namespace KerbTac.Tests
             using (StandInGame game = new StandInGame())
             {
                 Part fairing = NewPart("fairingSize1", 0.2, new ModuleProceduralFairing());
-                Part decoupler = NewPart("decoupler", 0.05, new ModuleDecouple());
+                Part decoupler = NewPart("decoupler", 0.05, new ModuleDecouple()), dropTank = NewPart("fuelTank.drop", 0.1, null, 800.0);
                 Part[] upper = { NewPart("fuelTank", 0.25, null, 200.0), NewPart("liquidEngine", 0.5, new ModuleEngines()) };
                 Part[] booster = { NewPart("fuelTank.long", 0.5, null, 800.0), NewPart("liquidEngine2", 1.0, new ModuleEngines()) };
-                Build(game, NewPart("probeCoreOcto", 0.1, new ModuleCommand()), fairing, upper[0], upper[1], decoupler, booster[0], booster[1]);
+                Build(game, NewPart("probeCoreOcto", 0.1, new ModuleCommand()), fairing, upper[0], upper[1], decoupler, dropTank, booster[0], booster[1]);
                 Vessel[] pieces = new Vessel[4];
                 double[] staged = new double[3];
                 string archive = CraftArchive.Record(game, 12.0, frame =>
@@ -34,7 +35,7 @@ namespace KerbTac.Tests
                     if (stage == 2)
                     {
                         pieces[0] = Drop(game.Craft, "Booster", booster);
-                        pieces[3] = Drop(game.Craft, "Decoupler", decoupler);
+                        pieces[3] = Drop(game.Craft, "Drop tank", decoupler, dropTank);
                     }
                     else if (stage == 1)
                     {
@@ -127,6 +128,36 @@ namespace KerbTac.Tests
 
                 Assert.Equal(pieces[0].id.ToString(), CraftArchive.Listed(archive, pieces[2]).Value.GetProperty("parentId").GetString());
                 Assert.Equal(new[] { "stage.booster", "payload", "stage.upper" }, Roles(archive, pieces));
+            }
+        }
+
+        /// <summary>
+        /// A tug undocked and taken over at once is listed with its lineage, as when it is left
+        /// alone.
+        /// </summary>
+        [Fact]
+        public void PieceThatBecomesActiveAsItSeparatesKeepsItsLineage()
+        {
+            using (StandInGame game = new StandInGame())
+            {
+                Part[] tug = { NewPart("dockingPort", 0.05, new ModuleDockingNode()), NewPart("probeCore", 0.1, new ModuleCommand()) };
+                Build(game, NewPart("mk1pod", 0.8, new ModuleCommand()), NewPart("dockingPort", 0.05, new ModuleDockingNode()), tug[0], tug[1]);
+                Vessel piece = null;
+                double undockUt = 0.0;
+                string archive = CraftArchive.Record(game, 3.0, frame =>
+                {
+                    game.Move(frame, 50.0);
+                    if (frame != 50)
+                        return;
+                    undockUt = Planetarium.GetUniversalTime();
+                    piece = Drop(game.Craft, "Tug", tug);
+                    piece.vesselType = VesselType.Ship;
+                    FlightGlobals.SetActiveVessel(piece);
+                });
+
+                JsonElement listed = CraftArchive.Listed(archive, piece).Value;
+                Assert.Equal("payload " + game.Craft.id, listed.GetProperty("role").GetString() + " " + listed.GetProperty("parentId").GetString());
+                Assert.InRange(listed.GetProperty("separatedUt").GetDouble(), undockUt, undockUt + 0.05);
             }
         }
 

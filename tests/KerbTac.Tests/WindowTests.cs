@@ -49,7 +49,7 @@ namespace KerbTac.Tests
         /// <summary>
         /// Start, Stop and Save Now by button and by the hotkeys named in settings.cfg (in any
         /// case), each enabled only when it can act; the status lines follow the recording and the
-        /// saved file is shown.
+        /// saved file is shown. The red dot shows while recording, with the window open or closed.
         /// </summary>
         [Fact]
         public void ButtonsAndHotkeysStartStopAndSave()
@@ -67,15 +67,21 @@ namespace KerbTac.Tests
                 Assert.Contains("Status: Recording [Close]\nVessel: Hopper\nTime: 00:00:05   Samples: " + session.SampleCount
                     + "   Events: 1\nMax gap: 0.10 s   Capture: " + session.AverageSampleMilliseconds.ToString("F3")
                     + " ms\nBDA: absent\n[Start] (disabled) [Stop] [Save Now]", game.Window);
+                Assert.StartsWith("(image 16x16)\n== KerbTac Recorder ==", game.Window);
                 game.Click("Stop");
                 game.WaitForSave();
                 string first = session.LastFilePath;
                 Assert.Contains("Saved: " + first, game.Window);
+                Assert.StartsWith("== KerbTac Recorder ==", game.Window);
 
                 game.Press(KeyCode.F9);
                 Assert.Equal(RecorderState.Recording, session.State);
+                game.Click("Close");
+                Assert.Equal("(image 16x16)", game.Window);
                 game.Press(KeyCode.F9);
                 game.WaitForSave();
+                Assert.Equal("", game.Window);
+                ApplicationLauncher.Instance.Buttons.Single().Click();
                 game.Press(KeyCode.F9);
                 game.Press(KeyCode.F10);
                 game.WaitForSave();
@@ -91,14 +97,16 @@ namespace KerbTac.Tests
         /// <summary>
         /// While recording, the settings that a recording reads once are locked; while the save
         /// runs, Start, Stop, Save Now, the self-test and the toggle hotkey are locked too. The
-        /// save is held by its spill file turned into a pipe that the test fills.
+        /// save is held by its spill file turned into a pipe that the test fills. With
+        /// showRecIndicator off, no red dot is drawn.
         /// </summary>
         [Fact]
         public void ControlsAreLockedWhileRecordingAndFinalizing()
         {
-            using (StandInGame game = new StandInGame("sampleRateHz = 5\nringBufferSeconds = 10\nhotkeyToggle = F9\n"))
+            using (StandInGame game = new StandInGame("sampleRateHz = 5\nringBufferSeconds = 10\nhotkeyToggle = F9\nshowRecIndicator = False\n"))
             {
                 game.Click("Start");
+                Assert.StartsWith("== KerbTac Recorder ==", game.Window);
                 game.Click("20 Hz");
                 Assert.Equal(5, game.Addon.Settings.SampleRateHz);
                 Assert.Contains("Rate: [[5] Hz] (disabled) [10 Hz] (disabled) [20 Hz] (disabled)", game.Window);
@@ -225,34 +233,43 @@ namespace KerbTac.Tests
 
         /// <summary>
         /// A game pause stops sampling and the clock; the notes carry the pause's wall-clock length,
-        /// left out for a pause under half a second.
+        /// left out for a pause under half a second, and keep their order among merged engine bursts.
         /// </summary>
         [Fact]
         public void PauseStopsSamplingAndWritesNotes()
         {
             using (StandInGame game = new StandInGame())
             {
+                // One second of the engine switched at each sample, merged into one marker.
+                Action bursts = delegate
+                {
+                    for (int frame = 0; frame < 50; frame++)
+                    {
+                        game.Engine.EngineIgnited = frame % 10 < 5;
+                        EngineLoop.Frame();
+                    }
+                };
                 game.Click("Start");
-                game.Seconds(1.0);
+                bursts();
                 long samples = game.Session.SampleCount;
                 FlightDriver.SetPause(true);
                 game.Seconds(2.0);
                 Thread.Sleep(600);
                 Assert.Equal(samples, game.Session.SampleCount);
                 FlightDriver.SetPause(false);
-                game.Seconds(1.0);
+                bursts();
                 FlightDriver.SetPause(true);
                 FlightDriver.SetPause(false);
                 game.Click("Stop");
                 game.WaitForSave();
 
                 string archive = game.Session.LastFilePath;
-                Assert.Equal(new[] { "flight_start:manual", "note:game_paused", "note:game_resumed", "note:game_paused", "note:game_resumed", "flight_end:manual" },
+                Assert.Equal(new[] { "flight_start:manual", "engine_mode_change", "note:game_paused", "note:game_resumed", "engine_mode_change", "note:game_paused", "note:game_resumed", "flight_end:manual" },
                     StandInGame.Events(archive));
                 JsonElement events = StandInGame.Json(archive, "events.json");
-                Assert.InRange(events[2].GetProperty("data").GetProperty("seconds").GetDouble(), 0.6, 5.0);
-                Assert.False(events[4].GetProperty("data").TryGetProperty("seconds", out _));
-                Assert.Equal(events[1].GetProperty("ut").GetDouble(), events[2].GetProperty("ut").GetDouble());
+                Assert.InRange(events[3].GetProperty("data").GetProperty("seconds").GetDouble(), 0.6, 5.0);
+                Assert.False(events[6].GetProperty("data").TryGetProperty("seconds", out _));
+                Assert.Equal(events[2].GetProperty("ut").GetDouble(), events[3].GetProperty("ut").GetDouble());
             }
         }
 
