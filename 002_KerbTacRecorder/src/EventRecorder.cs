@@ -144,8 +144,8 @@ namespace KerbTac.Recorder
             }
 
             // The merge below needs time order so each vessel's engine bursts sit next to each
-            // other. OrderBy keeps events of one Ut in the order they came.
-            List<KerbTacEvent> ordered = _events.OrderBy(e => e.Ut).ToList();
+            // other; Sorted keeps events of one Ut in the order they came.
+            List<KerbTacEvent> ordered = Sorted();
             _events.Clear();
             _events.AddRange(ordered);
 
