@@ -105,11 +105,12 @@ namespace KerbTac.Recorder
                     }
                 }
 
-                // Arming is re-evaluated at most once per real-time second, and only while Idle.
+                // Arming is re-evaluated at most once per real-time second, and only while Idle or
+                // Armed, so an armed craft past the grace window or off the ground disarms.
                 if (UnityEngine.Time.realtimeSinceStartup >= _nextArmCheck)
                 {
                     _nextArmCheck = UnityEngine.Time.realtimeSinceStartup + 1.0f;
-                    if (Session.State == RecorderState.Idle)
+                    if (Session.State == RecorderState.Idle || Session.State == RecorderState.Armed)
                     {
                         EvaluateArming();
                     }

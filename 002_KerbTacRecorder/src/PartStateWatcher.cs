@@ -324,14 +324,17 @@ namespace KerbTac.Recorder
 
         /// <summary>
         /// EngineIgnited is preferred. isFlamedOut is used only when EngineIgnited is missing or
-        /// not a bool, and its value is returned unchanged.
+        /// not a bool, and is inverted, since a flamed-out engine is not running.
         /// </summary>
         private static Accessor BuildEngineAccessor(Type type)
         {
             Accessor ignited = BuildBoolAccessor(type, "EngineIgnited");
             if (ignited != null)
                 return ignited;
-            return BuildBoolAccessor(type, "isFlamedOut");
+            Accessor flamedOut = BuildBoolAccessor(type, "isFlamedOut");
+            if (flamedOut == null)
+                return null;
+            return new Accessor { Read = target => !flamedOut.Read(target) };
         }
 
         /// <summary>

@@ -57,14 +57,35 @@ namespace KerbTac.Recorder
             // vessels.
             if (active == null || other == null) return double.PositiveInfinity;
             // Both positions are expressed in the same body's frame, preferring the other vessel's
-            // body.
+            // body. An active vessel about another body is taken about its own, then moved into
+            // that frame by the offset between the two bodies.
             CelestialBody body = other.mainBody ?? active.mainBody;
             if (body == null) return double.PositiveInfinity;
-            Vec3d activePosition = BodyFixedPosition(active, ut, body);
+            CelestialBody activeBody = active.mainBody ?? body;
+            Vec3d activePosition = BodyFixedPosition(active, ut, activeBody);
+            if (activeBody != body)
+                activePosition = BodyFixed.DirectionFromWorld(
+                    BodyRotation(activeBody, ut).Rotate(activePosition) + Offset(activeBody, ut) - Offset(body, ut),
+                    BodyRotation(body, ut));
             Vec3d otherPosition = BodyFixedPosition(other, ut, body);
             double meters;
             return BodyFixed.TryDistance(activePosition, otherPosition, out meters)
                 ? meters : double.PositiveInfinity;
+        }
+
+        /// <summary>
+        /// Where a body's centre lies from the root body's, in world axes (Y up), through its chain
+        /// of orbits.
+        /// </summary>
+        private static Vec3d Offset(CelestialBody body, double ut)
+        {
+            Vec3d offset = new Vec3d(0, 0, 0);
+            for (CelestialBody current = body; current.orbit != null; current = current.orbit.referenceBody)
+            {
+                var relative = current.orbit.getRelativePositionAtUT(ut);
+                offset = offset + new Vec3d(relative.x, relative.z, relative.y);
+            }
+            return offset;
         }
 
         private static Vec3d BodyFixedPosition(Vessel vessel, double ut, CelestialBody body)

@@ -39,6 +39,8 @@ public class CelestialBody
     public double rotationPeriod;
     /// <summary>Degrees turned at UT 0.</summary>
     public double initialRotation;
+    /// <summary>Its own orbit about its parent body; null for the root body.</summary>
+    public Orbit orbit;
 
     /// <summary>
     /// Maps body-fixed to world. Its rotation is worked out from the game clock on each read, so

@@ -10,6 +10,7 @@ namespace CombatAddon
     {
         /// <summary>Game time of the last shot; negative before the first.</summary>
         public float timeFired = -1f;
+        /// <summary>Rounds left in the magazine; each shot lowers it.</summary>
         public int RoundsRemaining;
         public float roundsPerMinute;
         public bool isReloading;

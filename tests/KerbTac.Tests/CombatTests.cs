@@ -147,8 +147,8 @@ namespace KerbTac.Tests
                     Vessel b = Fighter(game, "Bandit", "B", 1400.0);
                     Vessel d = Fighter(game, "Drone", "B", 2000.0);
                     CMDropper flares = new CMDropper { countermeasureType = "flare", cmCount = 10, ejectVelocity = 30f };
-                    Vessel a = Fighter(game, "Falcon", "A", 1000.0, new ModuleWeapon { weaponType = "ballistic", roundsPerMinute = 3000f }, flares);
-                    Vessel c = Fighter(game, "Kestrel", "A", 1200.0, new ModuleWeapon { weaponType = "laser", roundsPerMinute = 3000f });
+                    Vessel a = Fighter(game, "Falcon", "A", 1000.0, new ModuleWeapon { weaponType = "ballistic", roundsPerMinute = 3000f, RoundsRemaining = 500 }, flares);
+                    Vessel c = Fighter(game, "Kestrel", "A", 1200.0, new ModuleWeapon { weaponType = "laser", roundsPerMinute = 3000f, RoundsRemaining = 500 });
                     Module<MissileFire>(a).guardTarget = b;
                     Module<MissileFire>(c).guardTarget = b;
                     Begin(game, a);
@@ -248,7 +248,7 @@ namespace KerbTac.Tests
             Prepare(game);
             MissileLauncher rail = new MissileLauncher { shortName = "AIM-9", engageRangeMax = 8000f };
             VesselRadarData radar = new VesselRadarData();
-            ModuleWeapon gun = new ModuleWeapon { weaponType = "ballistic", ammoName = "20x102Ammo", roundsPerMinute = 3000f };
+            ModuleWeapon gun = new ModuleWeapon { weaponType = "ballistic", ammoName = "20x102Ammo", roundsPerMinute = 3000f, RoundsRemaining = 500 };
             CMDropper flares = new CMDropper { countermeasureType = "flare", cmCount = 10, ejectVelocity = 30f };
             CMDropper chaff = new CMDropper { countermeasureType = "chaff", cmCount = 10, ejectVelocity = 30f };
             Fight fight = new Fight();
@@ -338,11 +338,11 @@ namespace KerbTac.Tests
             return vessel.parts.SelectMany(p => p.Modules).OfType<T>().First();
         }
 
-        /// <summary>One more round, as the add-on counts them up in the magazine, fired now.</summary>
+        /// <summary>One round fired now, one fewer left in the magazine.</summary>
         private static void Fire(ModuleWeapon gun)
         {
             gun.timeFired = (float)Planetarium.GetUniversalTime();
-            gun.RoundsRemaining++;
+            gun.RoundsRemaining--;
         }
 
         private static void Begin(StandInGame game, Vessel active)

@@ -48,9 +48,9 @@ namespace KerbTac.Tests
             Assert.Empty(tracker.Poll(new[] { Shot(0, 5, 10, 0) }));
             Assert.Empty(tracker.FlushStale(1));
 
-            Assert.Empty(tracker.Poll(new[] { Shot(0.1, 5.1, 12, 0) }));
-            Assert.Empty(tracker.Poll(new[] { Shot(0.2, 5.1, 12, 0) }));
-            Assert.Empty(tracker.Poll(new[] { Shot(0.3, 5.3, 13, 5) }));
+            Assert.Empty(tracker.Poll(new[] { Shot(0.1, 5.1, 8, 0) }));
+            Assert.Empty(tracker.Poll(new[] { Shot(0.2, 5.1, 8, 0) }));
+            Assert.Empty(tracker.Poll(new[] { Shot(0.3, 5.3, 7, 5) }));
             Assert.Empty(tracker.FlushStale(0.7));
 
             GunfireBurstSignal burst = Assert.Single(tracker.FlushStale(0.71));
@@ -70,12 +70,12 @@ namespace KerbTac.Tests
         public void GunfireSplitsBurstsOnGapTurnReloadOrLength(double[] shotTimes, double lastAngle, bool lastReloading, int splits)
         {
             var tracker = new GunfireBurstTracker();
-            tracker.Poll(new[] { Shot(0, 0, 0, 0) });
+            tracker.Poll(new[] { Shot(0, 0, 100, 0) });
             int completed = 0;
             for (int i = 0; i < shotTimes.Length; i++)
             {
                 bool last = i == shotTimes.Length - 1;
-                GunfireInput input = Shot(shotTimes[i], shotTimes[i], i + 1, last ? lastAngle : 0);
+                GunfireInput input = Shot(shotTimes[i], shotTimes[i], 99 - i, last ? lastAngle : 0);
                 input.IsReloading = last && lastReloading;
                 completed += tracker.Poll(new[] { input }).Count;
             }

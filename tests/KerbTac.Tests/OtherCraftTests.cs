@@ -13,7 +13,7 @@ namespace KerbTac.Tests
         /// A loaded craft nearby, an unloaded one landed 300 km away, one in orbit overhead and one
         /// landed 900 km away, with the range at 500 km: the first three get tracks, the landed one a
         /// single static sample however long the flight, the orbiting one its orbit and positions
-        /// every 10 s; the fourth is left out.
+        /// every 10 s; the fourth is left out, as is one 50 km over the Mun, 12,000 km away.
         /// </summary>
         [Fact]
         public void CraftWithinTheRangeAreRecorded()
@@ -21,6 +21,14 @@ namespace KerbTac.Tests
             using (StandInGame game = new StandInGame())
             {
                 Vessel[] craft = Neighbourhood(game);
+                CelestialBody mun = new CelestialBody { bodyName = "Mun", name = "Mun", Radius = 200000.0, gravParameter = 6.5138e10,
+                    orbit = new Orbit(0.0, 0.0, 12000000.0, 0.0, 0.0, 0.0, 0.0, game.Kerbin) };
+                FlightGlobals.Bodies.Add(mun);
+                Vessel munStation = game.AddCraft("Mun Station", VesselType.Station);
+                munStation.mainBody = mun;
+                munStation.orbit = new Orbit(0.0, 0.0, 250000.0, 0.0, 0.0, 0.0, 0.0, mun);
+                munStation.situation = Vessel.Situations.ORBITING;
+                munStation.loaded = false;
                 game.Addon.Settings.UnloadedRangeKm = 500;
                 string archive = CraftArchive.Record(game, 21.0);
 
@@ -28,6 +36,7 @@ namespace KerbTac.Tests
                 Assert.NotNull(CraftArchive.Listed(archive, craft[1]));
                 Assert.NotNull(CraftArchive.Listed(archive, craft[2]));
                 Assert.Null(CraftArchive.Listed(archive, craft[3]));
+                Assert.Null(CraftArchive.Listed(archive, munStation));
                 Assert.InRange(CraftArchive.Times(archive, craft[0], "loaded").Count, 205, 211);
 
                 JsonElement outpost = CraftArchive.Segments(archive, craft[1]).Single();

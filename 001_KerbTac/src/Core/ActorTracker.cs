@@ -666,9 +666,9 @@ namespace KerbTac.Core
 
             if (deltaTime < 0) deltaTime = 0;
             int rounds = EstimateRounds(input, state.LastRoundsRemaining, deltaTime);
-            // Reloading, or a remaining count below the last one, ends the current burst, and this
-            // shot opens a new one of one round.
-            if (input.IsReloading || input.RoundsRemaining < state.LastRoundsRemaining)
+            // Reloading, or a remaining count above the last one (a refill), ends the current
+            // burst, and this shot opens a new one of one round.
+            if (input.IsReloading || input.RoundsRemaining > state.LastRoundsRemaining)
             {
                 Flush(state);
                 rounds = 1;
@@ -711,12 +711,13 @@ namespace KerbTac.Core
         /// </summary>
         private static int EstimateRounds(GunfireInput input, int lastRounds, double dt)
         {
-            if (input.IsReloading || input.RoundsRemaining < lastRounds)
+            if (input.IsReloading || input.RoundsRemaining > lastRounds)
             {
                 return 1;
             }
 
-            int delta = input.RoundsRemaining - lastRounds;
+            // Each shot lowers the remaining count, so the rounds fired are the drop since the last one.
+            int delta = lastRounds - input.RoundsRemaining;
             double expectedMax = input.RoundsPerMinute > 0
                 ? input.RoundsPerMinute * dt / 60.0
                 : 1.0;
