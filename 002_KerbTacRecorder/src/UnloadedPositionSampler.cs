@@ -64,9 +64,11 @@ namespace KerbTac.Recorder
             CelestialBody activeBody = active.mainBody ?? body;
             Vec3d activePosition = BodyFixedPosition(active, ut, activeBody);
             if (activeBody != body)
-                activePosition = BodyFixed.DirectionFromWorld(
-                    BodyRotation(activeBody, ut).Rotate(activePosition) + Offset(activeBody, ut) - Offset(body, ut),
-                    BodyRotation(body, ut));
+            {
+                Quatd frame = BodyRotation(body, ut);
+                activePosition = BodyFixed.DirectionFromWorld(BodyRotation(activeBody, ut).Rotate(activePosition), frame)
+                    + BodyFixed.FromRelative(Offset(activeBody, ut) - Offset(body, ut), frame);
+            }
             Vec3d otherPosition = BodyFixedPosition(other, ut, body);
             double meters;
             return BodyFixed.TryDistance(activePosition, otherPosition, out meters)
@@ -74,8 +76,8 @@ namespace KerbTac.Recorder
         }
 
         /// <summary>
-        /// Where a body's centre lies from the root body's, in world axes (Y up), through its chain
-        /// of orbits.
+        /// Where a body's centre lies from the root body's, through its chain of orbits, in the
+        /// orbits' own z-up frame.
         /// </summary>
         private static Vec3d Offset(CelestialBody body, double ut)
         {
@@ -83,7 +85,7 @@ namespace KerbTac.Recorder
             for (CelestialBody current = body; current.orbit != null; current = current.orbit.referenceBody)
             {
                 var relative = current.orbit.getRelativePositionAtUT(ut);
-                offset = offset + new Vec3d(relative.x, relative.z, relative.y);
+                offset = offset + new Vec3d(relative.x, relative.y, relative.z);
             }
             return offset;
         }
