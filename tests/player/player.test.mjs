@@ -9,7 +9,7 @@ import { fileURLToPath, pathToFileURL } from "node:url";
 
 const [archive, title = "Player test flight", vessel = "Test Craft", eventType = "takeoff"] = process.argv.slice(2);
 if (!archive) { console.error("usage: node player.test.mjs <archive.kerbtac> [title] [vessel] [eventType]"); process.exit(2); }
-const page_ = resolve(dirname(fileURLToPath(import.meta.url)), "../../002_KerbTacRecorder/Player/index.html");
+const page_ = resolve(dirname(fileURLToPath(import.meta.url)), "../../KerbTacRecorder/Player/index.html");
 const profile = mkdtempSync(join(tmpdir(), "kerbtac-chromium-"));
 const check = (ok, what) => { if (!ok) throw new Error("FAIL: " + what); console.log("ok: " + what); };
 
