@@ -844,7 +844,7 @@ namespace KerbTac.Recorder
             for (int i = 0; i < _orbitSpans.Count; i++)
             {
                 OrbitSpan span = _orbitSpans[i];
-                if (span.State != track || span.EndUt < span.StartUt)
+                if (span.Track != track || span.EndUt < span.StartUt)
                     continue;
                 if (span.Orbit.SemiMajorAxis == orbit.semiMajorAxis && span.Orbit.Eccentricity == orbit.eccentricity
                     && span.Orbit.InclinationDeg == orbit.inclination && span.Orbit.LanDeg == orbit.LAN
@@ -855,13 +855,13 @@ namespace KerbTac.Recorder
                 }
                 CloseOrbitSpan(span);
             }
-            _orbitSpans.Add(new OrbitSpan { State = track, Orbit = OrbitOf(orbit), StartUt = ut, EndUt = ut });
+            _orbitSpans.Add(new OrbitSpan { Track = track, Orbit = OrbitOf(orbit), StartUt = ut, EndUt = ut });
         }
 
         private void CloseOrbitSpanOf(VesselTrackState track)
         {
             for (int i = 0; i < _orbitSpans.Count; i++)
-                if (_orbitSpans[i].State == track)
+                if (_orbitSpans[i].Track == track)
                     CloseOrbitSpan(_orbitSpans[i]);
         }
 
@@ -873,7 +873,7 @@ namespace KerbTac.Recorder
         {
             if (span.EndUt < span.StartUt)
                 return;
-            VesselTrackState track = span.State;
+            VesselTrackState track = span.Track;
             // The open segment's samples are written first; the orbit then takes the next logical
             // index and the track goes on in the one after it.
             Spill(track);
@@ -1012,9 +1012,9 @@ namespace KerbTac.Recorder
             return parts;
         }
 
-        private static bool Has(string typeName, string part)
+        private static bool Has(string typeName, string fragment)
         {
-            return typeName.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+            return typeName.IndexOf(fragment, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>

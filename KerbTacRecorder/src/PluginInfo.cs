@@ -20,10 +20,10 @@ namespace KerbTac.Recorder
                 Type versioning = Type.GetType("Versioning, Assembly-CSharp");
                 if (versioning != null)
                 {
-                    PropertyInfo full = versioning.GetProperty("VersionString", BindingFlags.Public | BindingFlags.Static);
-                    if (full != null)
+                    PropertyInfo property = versioning.GetProperty("VersionString", BindingFlags.Public | BindingFlags.Static);
+                    if (property != null)
                     {
-                        object value = full.GetValue(null, null);
+                        object value = property.GetValue(null, null);
                         if (value != null)
                             return value.ToString();
                     }

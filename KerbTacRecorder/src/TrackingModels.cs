@@ -112,7 +112,7 @@ namespace KerbTac.Recorder
 
     internal sealed class OrbitSpan
     {
-        public VesselTrackState State;
+        public VesselTrackState Track;
         public OrbitDef Orbit;
         public double StartUt;
         public double EndUt;

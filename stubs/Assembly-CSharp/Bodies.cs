@@ -112,9 +112,9 @@ public class Orbit
             m %= 2.0 * Math.PI;
             if (m < 0.0)
                 m += 2.0 * Math.PI;
-            double ecc = SolveElliptic(m, e);
-            px = a * (Math.Cos(ecc) - e);
-            py = a * Math.Sqrt(1.0 - e * e) * Math.Sin(ecc);
+            double eccentricAnomaly = SolveElliptic(m, e);
+            px = a * (Math.Cos(eccentricAnomaly) - e);
+            py = a * Math.Sqrt(1.0 - e * e) * Math.Sin(eccentricAnomaly);
         }
         else
         {
@@ -145,15 +145,15 @@ public class Orbit
     /// </summary>
     private static double SolveElliptic(double m, double e)
     {
-        double ecc = e < 0.8 ? m : Math.PI;
+        double eccentricAnomaly = e < 0.8 ? m : Math.PI;
         for (int k = 0; k < 50; k++)
         {
-            double step = (ecc - e * Math.Sin(ecc) - m) / (1.0 - e * Math.Cos(ecc));
-            ecc -= step;
+            double step = (eccentricAnomaly - e * Math.Sin(eccentricAnomaly) - m) / (1.0 - e * Math.Cos(eccentricAnomaly));
+            eccentricAnomaly -= step;
             if (Math.Abs(step) < 1e-12)
                 break;
         }
-        return ecc;
+        return eccentricAnomaly;
     }
 
     /// <summary>

@@ -291,10 +291,10 @@ namespace KerbTac.Core
             // SurfaceSpeed is kept.
             if (sample.VelocityX.HasValue && sample.VelocityY.HasValue && sample.VelocityZ.HasValue)
             {
-                var dvx = sample.VelocityX.Value;
-                var dvy = sample.VelocityY.Value;
-                var dvz = sample.VelocityZ.Value;
-                var vmag = Math.Sqrt(dvx * dvx + dvy * dvy + dvz * dvz);
+                var vx = sample.VelocityX.Value;
+                var vy = sample.VelocityY.Value;
+                var vz = sample.VelocityZ.Value;
+                var vmag = Math.Sqrt(vx * vx + vy * vy + vz * vz);
                 if (vmag > MaxSpeed) MaxSpeed = vmag;
             }
         }

@@ -116,7 +116,7 @@ namespace KerbTac.Core
             // data-descriptor flag is not set.
             WriteLocalHeader(record);
             // Start of the entry body; everything written after this is the compressed size.
-            var sizePosition = _output.Position;
+            var bodyStart = _output.Position;
 
             CheckedEntryStream counting;
             try
@@ -137,7 +137,7 @@ namespace KerbTac.Core
             deflate?.Dispose();
 
             var end = _output.Position;
-            var actual = end - sizePosition;
+            var actual = end - bodyStart;
             if (actual > 0xFFFFFFFFL) throw new NotSupportedException("Entry too large for ZIP32.");
             record.Crc = counting.Crc;
             record.CompressedSize = (uint)actual;

@@ -255,13 +255,13 @@ namespace KerbTac.Recorder.Bda
         private VesselModules GetModules(Vessel vessel, double ut)
         {
             string vesselId = vessel.id.ToString();
-            VesselModules existing;
+            VesselModules modules;
             int partCount = vessel.parts != null ? vessel.parts.Count : 0;
             // The cached module list is reused only while it is under 2 units of game time old and
             // the part count is unchanged. For example, a list built at ut 100 is reused at ut
             // 101.5 but rebuilt at ut 102, or sooner if a part is lost or added.
-            if (_modules.TryGetValue(vesselId, out existing) && ut - existing.RefreshedUt < 2d && existing.PartCount == partCount) return existing;
-            existing = new VesselModules { RefreshedUt = ut, PartCount = partCount };
+            if (_modules.TryGetValue(vesselId, out modules) && ut - modules.RefreshedUt < 2d && modules.PartCount == partCount) return modules;
+            modules = new VesselModules { RefreshedUt = ut, PartCount = partCount };
             if (vessel.parts != null)
             {
                 for (int p = 0; p < vessel.parts.Count; p++)
@@ -276,13 +276,13 @@ namespace KerbTac.Recorder.Bda
                         // IsAssignableFrom also matches subclasses, and one module may be listed
                         // as both weapon and countermeasure. Index is the module's position in
                         // part.Modules, which together with PartId identifies it.
-                        if (_weaponType != null && _weaponType.IsAssignableFrom(type)) existing.Weapons.Add(new ModuleRef { Module = module, Part = part, Index = m });
-                        if (_cmType != null && _cmType.IsAssignableFrom(type)) existing.Countermeasures.Add(new ModuleRef { Module = module, Part = part, Index = m });
+                        if (_weaponType != null && _weaponType.IsAssignableFrom(type)) modules.Weapons.Add(new ModuleRef { Module = module, Part = part, Index = m });
+                        if (_cmType != null && _cmType.IsAssignableFrom(type)) modules.Countermeasures.Add(new ModuleRef { Module = module, Part = part, Index = m });
                     }
                 }
             }
-            _modules[vesselId] = existing;
-            return existing;
+            _modules[vesselId] = modules;
+            return modules;
         }
 
         private bool HasFireControl(Vessel vessel)

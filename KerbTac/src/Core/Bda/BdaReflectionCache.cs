@@ -110,15 +110,15 @@ namespace KerbTac.Core.Bda {
             // The argument count in the key keeps overloads of different arity apart.
             var key = new Key(type, "method:" + name + "/" + argCount);
             lock (Gate) {
-                MethodInfo member;
-                if (MethodCache.TryGetValue(key, out member)) {
-                    return member;
+                MethodInfo method;
+                if (MethodCache.TryGetValue(key, out method)) {
+                    return method;
                 }
-                member = FindMethod(type, name, argCount);
+                method = FindMethod(type, name, argCount);
                 // A null result is stored too, so a failed method search is not repeated for that
                 // type.
-                MethodCache[key] = member;
-                return member;
+                MethodCache[key] = method;
+                return method;
             }
         }
 
