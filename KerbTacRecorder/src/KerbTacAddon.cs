@@ -42,7 +42,7 @@ namespace KerbTac.Recorder
                 _ui = new KerbTacUI();
                 // Bound only after Session exists, because the handlers call into it.
                 BindEvents();
-                Log.Info("loaded v0.1.1 (KSP " + PluginInfo.KspVersion() + ", Unity " + PluginInfo.UnityVersion() + ")");
+                Log.Info("loaded v" + PluginInfo.Version + " (KSP " + PluginInfo.KspVersion() + ", Unity " + PluginInfo.UnityVersion() + ")");
             }
             catch (Exception e)
             {

@@ -84,7 +84,7 @@ namespace KerbTac.Recorder
                 // Unparseable values keep the default.
                 settings.SampleRateHz = ReadInt(node, "sampleRateHz", settings.SampleRateHz, 1, 60);
                 settings.RingBufferSeconds = ReadInt(node, "ringBufferSeconds", settings.RingBufferSeconds, 10, 3600);
-                settings.UnloadedRangeKm = UnloadedRange.Snap(ReadInt(node, "unloadedRangeKm", settings.UnloadedRangeKm, 0, 100000));
+                settings.UnloadedRangeKm = UnloadedRange.Snap(ReadInt(node, "unloadedRangeKm", settings.UnloadedRangeKm, 0, UnloadedRange.MaxKm));
                 settings.AutoStart = ReadBool(node, "autoStart", settings.AutoStart);
                 settings.AutoStopOnLanding = ReadBool(node, "autoStopOnLanding", settings.AutoStopOnLanding);
                 settings.ShowRecIndicator = ReadBool(node, "showRecIndicator", settings.ShowRecIndicator);

@@ -28,7 +28,7 @@ namespace KerbTac.Recorder
         public bool BoundaryUnclaimed;
         public Quatd? LastPositionRotation;
         public VesselSample? LastPositionSample;
-        public double PositionIntervalSeconds = 10.0;
+        public double PositionIntervalSeconds = TrackPolicy.PositionIntervalSeconds;
         public readonly VesselSummaryStats Summary = new VesselSummaryStats();
         public long SampleCount;
         public TrackSampleMode Mode = TrackSampleMode.Full;

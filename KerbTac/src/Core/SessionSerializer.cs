@@ -15,10 +15,10 @@ namespace KerbTac.Core
         {
             var w = new JsonWriter(2048);
             w.BeginObject();
-            w.Prop("format", "kerbtac");
-            w.Prop("formatVersion", 1);
+            w.Prop("format", KerbTacVersion.FormatName);
+            w.Prop("formatVersion", KerbTacVersion.FormatVersion);
             // Must stay in step with the "revision 4" line written by WriteReadme.
-            w.Prop("formatRevision", 4);
+            w.Prop("formatRevision", KerbTacVersion.FormatRevision);
 
             w.Name("generator").BeginObject()
                 .Prop("name", session.GeneratorName)

@@ -12,7 +12,7 @@ namespace KerbTac.Core
         /// <summary>
         /// Fallback body radius in meters, used when the body is unknown or has no positive radius.
         /// </summary>
-        private const double KerbinRadius = 600000;
+        internal const double KerbinRadius = 600000;
 
         public static SummaryInfo Build(
             SessionInfo session,
@@ -309,7 +309,7 @@ namespace KerbTac.Core
 
         private void UpdatePosition(VesselSample sample, string body, double radius)
         {
-            if (radius <= 0) radius = 600000.0;
+            if (radius <= 0) radius = SummaryBuilder.KerbinRadius;
             // The first sample only sets the anchor. A leg that crosses to another body is not
             // added. Each leg uses the radius stored with the previous sample.
             if (!HasSample)
