@@ -523,8 +523,7 @@ namespace KerbTac.Recorder
 
         private void Follow(VesselTrackState track, bool active, double distance, double ut)
         {
-            Vessel vessel = track.Vessel;
-            TrackDecision decision = Decide(vessel, active, distance, track.WasTracked && !track.Retired,
+            TrackDecision decision = Decide(track.Vessel, active, distance, track.WasTracked && !track.Retired,
                 track.Retired ? TrackSampleMode.None : track.Mode);
             if (decision.Mode == TrackSampleMode.None)
             {
@@ -1330,7 +1329,7 @@ namespace KerbTac.Recorder
             };
             string type = end.Reason != "exploded" ? EventTypes.Miss
                 : IsDirectHit(impact) ? EventTypes.Hit : EventTypes.ProximityDetonation;
-            KerbTacEvent evt = _events.Add(type, impact.Ut, (Vessel)null).WithData("actorId", JsonValue.Str(impact.ActorId));
+            KerbTacEvent evt = _events.Add(type, impact.Ut, null).WithData("actorId", JsonValue.Str(impact.ActorId));
             evt.VesselId = impact.TargetId;
             evt.TargetId = impact.TargetId;
             if (impact.SourceId != null)

@@ -92,13 +92,13 @@ namespace KerbTac.Recorder
                     return;
                 }
 
-                global::Vessel active = global::FlightGlobals.ActiveVessel;
+                Vessel active = FlightGlobals.ActiveVessel;
 
                 // Auto-start fires at most once per scene. The flag is set only when the start
                 // actually reaches Recording, so a failed start is tried again next frame.
                 if (Session.State == RecorderState.Armed && !_autoStartUsed && Session.ShouldAutoStart(active))
                 {
-                    Session.Start(active, "auto", global::Planetarium.GetUniversalTime(), DateTime.UtcNow);
+                    Session.Start(active, "auto", Planetarium.GetUniversalTime(), DateTime.UtcNow);
                     if (Session.State == RecorderState.Recording)
                     {
                         _autoStartUsed = true;
@@ -132,8 +132,8 @@ namespace KerbTac.Recorder
 
             try
             {
-                Session.FixedTick(global::FlightGlobals.ActiveVessel, UnityEngine.Time.fixedDeltaTime,
-                    global::Planetarium.GetUniversalTime());
+                Session.FixedTick(FlightGlobals.ActiveVessel, UnityEngine.Time.fixedDeltaTime,
+                    Planetarium.GetUniversalTime());
             }
             catch (Exception e)
             {
@@ -179,7 +179,7 @@ namespace KerbTac.Recorder
 
         internal void ManualStart()
         {
-            global::Vessel active = global::FlightGlobals.ActiveVessel;
+            Vessel active = FlightGlobals.ActiveVessel;
             if (active == null || Session == null)
             {
                 return;
@@ -191,7 +191,7 @@ namespace KerbTac.Recorder
                 Session.ClearError();
             }
 
-            Session.Start(active, "manual", global::Planetarium.GetUniversalTime(), DateTime.UtcNow);
+            Session.Start(active, "manual", Planetarium.GetUniversalTime(), DateTime.UtcNow);
             if (Session.State == RecorderState.Recording)
             {
                 // A manual start also uses up auto-start, so EvaluateArming will only disarm from
@@ -204,7 +204,7 @@ namespace KerbTac.Recorder
         {
             if (Session != null)
             {
-                Session.Stop("manual", global::Planetarium.GetUniversalTime());
+                Session.Stop("manual", Planetarium.GetUniversalTime());
             }
         }
 
@@ -239,7 +239,7 @@ namespace KerbTac.Recorder
         {
             if (Session != null)
             {
-                Session.Stop("manual", global::Planetarium.GetUniversalTime());
+                Session.Stop("manual", Planetarium.GetUniversalTime());
             }
         }
 
@@ -291,14 +291,14 @@ namespace KerbTac.Recorder
                 return;
             }
 
-            global::Vessel active = global::FlightGlobals.ActiveVessel;
+            Vessel active = FlightGlobals.ActiveVessel;
             if (active == null || !Settings.AutoStart)
             {
                 Session.Disarm();
                 return;
             }
 
-            double ut = global::Planetarium.GetUniversalTime();
+            double ut = Planetarium.GetUniversalTime();
             // A launchTime of 0 or less counts as no launch. Age then becomes MaxValue, so the
             // grace check fails.
             bool hasLaunch = active.launchTime > 0;
@@ -306,10 +306,10 @@ namespace KerbTac.Recorder
             // Grace window runs from -1 s to 120 s after launch. For example, with launchTime
             // 1000, UT 1090 gives age 90 and can arm, while UT 1130 gives age 130 and disarms.
             bool withinGrace = hasLaunch && age >= -1.0 && age < 120.0;
-            global::Vessel.Situations sit = active.situation;
+            Vessel.Situations sit = active.situation;
             // Only a vessel on the pad, landed or splashed can arm. Once it is flying, it disarms.
-            bool atLaunchRest = sit == global::Vessel.Situations.PRELAUNCH
-                || sit == global::Vessel.Situations.LANDED || sit == global::Vessel.Situations.SPLASHED;
+            bool atLaunchRest = sit == Vessel.Situations.PRELAUNCH
+                || sit == Vessel.Situations.LANDED || sit == Vessel.Situations.SPLASHED;
 
             if (withinGrace && atLaunchRest)
             {
@@ -324,7 +324,6 @@ namespace KerbTac.Recorder
             {
                 Session.Disarm();
             }
-            return;
         }
 
         private void BindEvents()
@@ -337,14 +336,14 @@ namespace KerbTac.Recorder
             }
 
             _bound = true;
-            global::GameEvents.onFlightReady.Add(OnFlightReady);
-            global::GameEvents.onVesselChange.Add(OnVesselChange);
-            global::GameEvents.onVesselWillDestroy.Add(OnVesselWillDestroy);
-            global::GameEvents.onCrash.Add(OnCrash);
-            global::GameEvents.onStageActivate.Add(OnStageActivate);
-            global::GameEvents.onVesselSOIChanged.Add(OnSoiChanged);
-            global::GameEvents.onGamePause.Add(OnGamePause);
-            global::GameEvents.onGameUnpause.Add(OnGameUnpause);
+            GameEvents.onFlightReady.Add(OnFlightReady);
+            GameEvents.onVesselChange.Add(OnVesselChange);
+            GameEvents.onVesselWillDestroy.Add(OnVesselWillDestroy);
+            GameEvents.onCrash.Add(OnCrash);
+            GameEvents.onStageActivate.Add(OnStageActivate);
+            GameEvents.onVesselSOIChanged.Add(OnSoiChanged);
+            GameEvents.onGamePause.Add(OnGamePause);
+            GameEvents.onGameUnpause.Add(OnGameUnpause);
         }
 
         private void UnbindEvents()
@@ -355,14 +354,14 @@ namespace KerbTac.Recorder
             }
 
             _bound = false;
-            global::GameEvents.onFlightReady.Remove(OnFlightReady);
-            global::GameEvents.onVesselChange.Remove(OnVesselChange);
-            global::GameEvents.onVesselWillDestroy.Remove(OnVesselWillDestroy);
-            global::GameEvents.onCrash.Remove(OnCrash);
-            global::GameEvents.onStageActivate.Remove(OnStageActivate);
-            global::GameEvents.onVesselSOIChanged.Remove(OnSoiChanged);
-            global::GameEvents.onGamePause.Remove(OnGamePause);
-            global::GameEvents.onGameUnpause.Remove(OnGameUnpause);
+            GameEvents.onFlightReady.Remove(OnFlightReady);
+            GameEvents.onVesselChange.Remove(OnVesselChange);
+            GameEvents.onVesselWillDestroy.Remove(OnVesselWillDestroy);
+            GameEvents.onCrash.Remove(OnCrash);
+            GameEvents.onStageActivate.Remove(OnStageActivate);
+            GameEvents.onVesselSOIChanged.Remove(OnSoiChanged);
+            GameEvents.onGamePause.Remove(OnGamePause);
+            GameEvents.onGameUnpause.Remove(OnGameUnpause);
         }
 
         private void OnFlightReady()
@@ -377,7 +376,7 @@ namespace KerbTac.Recorder
             }
         }
 
-        private void OnVesselChange(global::Vessel vessel)
+        private void OnVesselChange(Vessel vessel)
         {
             try
             {
@@ -385,7 +384,7 @@ namespace KerbTac.Recorder
                 // re-evaluating arming. A null vessel during recording does nothing.
                 if (Session != null && Session.State == RecorderState.Recording && vessel != null)
                 {
-                    Session.SetActiveVessel(vessel, global::Planetarium.GetUniversalTime());
+                    Session.SetActiveVessel(vessel, Planetarium.GetUniversalTime());
                 }
                 else if (Session == null || Session.State != RecorderState.Recording)
                 {
@@ -398,7 +397,7 @@ namespace KerbTac.Recorder
             }
         }
 
-        private void OnVesselWillDestroy(global::Vessel vessel)
+        private void OnVesselWillDestroy(Vessel vessel)
         {
             try
             {
@@ -413,7 +412,7 @@ namespace KerbTac.Recorder
             }
         }
 
-        private void OnCrash(global::EventReport report)
+        private void OnCrash(EventReport report)
         {
             try
             {
@@ -445,7 +444,7 @@ namespace KerbTac.Recorder
             }
         }
 
-        private void OnSoiChanged(global::GameEvents.HostedFromToAction<global::Vessel, global::CelestialBody> change)
+        private void OnSoiChanged(GameEvents.HostedFromToAction<Vessel, CelestialBody> change)
         {
             try
             {

@@ -254,12 +254,8 @@ namespace KerbTac.Recorder
             {
                 return new Accessor
                 {
-                    Read = target =>
-                    {
-                        // A null or non-string value counts as not deployed.
-                        string text = ReadMember(target, member) as string;
-                        return IsDeployedText(text);
-                    },
+                    // A null or non-string value counts as not deployed.
+                    Read = target => IsDeployedText(ReadMember(target, member) as string),
                 };
             }
             // Enum values are matched by their name through ToString.

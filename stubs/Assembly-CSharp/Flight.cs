@@ -162,7 +162,7 @@ internal static class GameLoop
 
         // The frame length is 0.02 s; rounding drops the float's representation error so the
         // clock reads whole frames.
-        double step = System.Math.Round((double)deltaTime, 6);
+        double step = System.Math.Round(deltaTime, 6);
         Planetarium.Advance(step * TimeWarp.CurrentRate);
 
         double ut = Planetarium.GetUniversalTime();

@@ -324,7 +324,7 @@ namespace KerbTac.Recorder.Bda
         }
 
         private static Vec3d ToVec3d(UnityEngine.Vector3 value) { return new Vec3d(value.x, value.y, value.z); }
-        private static Vec3d ToVec3d(global::Vector3d value) { return new Vec3d(value.x, value.y, value.z); }
+        private static Vec3d ToVec3d(Vector3d value) { return new Vec3d(value.x, value.y, value.z); }
 
         private static BdaActorClass ParseActorClass(object value)
         {

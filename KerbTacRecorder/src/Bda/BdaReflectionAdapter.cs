@@ -227,14 +227,12 @@ namespace KerbTac.Recorder.Bda
             if (vessel == null || moduleType == null) return null;
             try
             {
-                object rawParts = BdaReflectionCache.Get(vessel, "parts", "Parts");
-                IEnumerable parts = rawParts as IEnumerable;
+                IEnumerable parts = BdaReflectionCache.Get(vessel, "parts", "Parts") as IEnumerable;
                 if (parts == null) return null;
                 foreach (object part in parts)
                 {
                     if (part == null) continue;
-                    object rawModules = BdaReflectionCache.Get(part, "Modules", "modules");
-                    IEnumerable modules = rawModules as IEnumerable;
+                    IEnumerable modules = BdaReflectionCache.Get(part, "Modules", "modules") as IEnumerable;
                     if (modules == null) continue;
                     foreach (object module in modules)
                     {
@@ -354,7 +352,7 @@ namespace KerbTac.Recorder.Bda
             if (text != null) return text;
             object raw = BdaReflectionCache.Get(value, "id", "Id", "flightID", "FlightID");
             if (raw == null) return null;
-            return raw is Guid ? ((Guid)raw).ToString() : raw.ToString();
+            return raw.ToString();
         }
 
         private static string NormalizeSide(string team)
